@@ -181,6 +181,25 @@ namespace AdvancedEquipment
         /// </summary>
         internal static bool IsPotion(ItemDrop.ItemData item) { return Consumable(item) && !IsFood(item) && item.m_shared.m_consumeStatusEffect != null; }
         private static bool Is(ItemDrop.ItemData item, params ItemDrop.ItemData.ItemType[] types) { return item != null && Array.IndexOf(types, item.m_shared.m_itemType) >= 0; }
+        /// <summary>
+        /// Right-hand items: one- and two-handed weapons and the torch. Left-hand items: the
+        /// shield, the bow and two-handed left items.
+        /// </summary>
+        internal static bool RightFits(ItemDrop.ItemData item) { return Is(item, ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Torch); }
+        internal static bool LeftFits(ItemDrop.ItemData item) { return Is(item, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Bow, ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft); }
+        /// <summary>
+        /// What a hand set holds: a shield, a torch, or a hand item of a weapon skill, so tools
+        /// such as the pickaxe stay out of the sets.
+        /// </summary>
+        internal static bool IsSetWeapon(ItemDrop.ItemData item)
+        {
+            return Is(item, ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Torch)
+                || (RightFits(item) || LeftFits(item)) && Array.IndexOf(weaponSkills, item.m_shared.m_skillType) >= 0;
+        }
+        /// <summary>
+        /// Items that take both hands; null gives false.
+        /// </summary>
+        internal static bool TwoHanded(ItemDrop.ItemData item) { return Is(item, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft, ItemDrop.ItemData.ItemType.Bow); }
 
         // Worn item of a body slot, where the backpack keeps its own field
         internal static ItemDrop.ItemData Worn(Player player, string field)
