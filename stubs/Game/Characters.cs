@@ -441,11 +441,14 @@ public class Player : Humanoid
         }
     }
 
-    // What dies with the player is taken off: everything worn.
+    // What dies with the player is taken off: each worn field in turn (not through UnequipAllItems).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipDeathDropItems()
     {
-        UnequipAllItems();
+        foreach (var item in new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem })
+        {
+            UnequipItem(item, false);
+        }
     }
 
     // Death: a grave of this player's takes the whole inventory.
