@@ -151,7 +151,7 @@ namespace AdvancedEquipment
                                          " is installed and does the same. Belts and quivers are not in the game; " +
                                          "what lay in the mod goes back into the inventory, or onto the ground when there is no room.");
       else if (Active)
-        AdvancedEquipmentPlugin.Log.LogInfo("Advanced Equipment gives way:" + To +
+        AdvancedEquipmentPlugin.Log.LogInfo("Advanced Equipment gives way: " + To +
                                         " has equipment slots of its own. No panel, cells, hand sets or quick bar; the items of this mod stay in the game.");
     }
 
