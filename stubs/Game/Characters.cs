@@ -500,6 +500,5 @@ public class Player : Humanoid
             item.m_equipped = false;
             EquipItem(item, false);
         }
-        DropInvalidItems();
     }
 }

@@ -79,7 +79,12 @@ public static class Game
         if (local) Player.m_localPlayer = player;
         else player.GetComponent<ZNetView>().GetZDO().SetOwner(ZDO.LocalId + 1);
         go.SetActive(true);
-        if (local) player.Load(data ?? Blank());
+        if (local)
+        {
+            player.Load(data ?? Blank());
+            // After Load and its patches, what lies outside the grid is dropped.
+            player.DropInvalidItems();
+        }
         return player;
     }
 
