@@ -503,6 +503,5 @@ public class Player : Humanoid
             item.m_equipped = false;
             EquipItem(item, false);
         }
-        DropInvalidItems();
     }
 }
