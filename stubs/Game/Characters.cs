@@ -358,7 +358,8 @@ public class Player : Humanoid
     public void RemoveEquipAction(ItemDrop.ItemData item) => m_actionQueue.RemoveAll(a => a.item == item);
     public bool IsEquipActionQueued(ItemDrop.ItemData item) => m_actionQueue.Exists(a => a.item == item);
 
-    // The first queued action is carried out once its item's equip time has passed.
+    // The first queued action is carried out once its item's equip time has passed; an item that
+    // left the inventory is not put on, while taking one off always goes through.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateActionQueue(float dt)
     {
@@ -368,7 +369,7 @@ public class Player : Humanoid
         if (m_actionTimer < action.item.m_shared.m_equipDuration) return;
         m_actionQueue.RemoveAt(0);
         m_actionTimer = 0f;
-        if (!m_inventory.ContainsItem(action.item) && !action.equip) return;
+        if (action.equip && !m_inventory.ContainsItem(action.item)) return;
         if (action.equip) EquipItem(action.item);
         else UnequipItem(action.item);
     }
