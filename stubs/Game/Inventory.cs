@@ -128,7 +128,8 @@ public class Inventory
         if (!AddItem(item, amount, x, y, true)) return;
         var after = GetItemAt(x, y);
         int added = after != null ? after.m_stack - (after == before ? had : 0) : 0;
-        if (added > 0) fromInventory.RemoveItem(item, added);
+        // What arrived is taken off the item, also when the source no longer lists it.
+        if (added > 0 && !fromInventory.RemoveItem(item, added)) item.m_stack -= Math.Min(added, item.m_stack);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -322,7 +323,8 @@ public class Inventory
             }
             var item = drop.m_itemData.Clone();
             item.m_dropPrefab = source;
-            item.m_stack = stack;
+            // A stack is cut to the item's own limit.
+            item.m_stack = Math.Min(stack, item.m_shared.m_maxStackSize);
             item.m_durability = durability;
             item.m_gridPos = pos;
             item.m_equipped = equipped;
