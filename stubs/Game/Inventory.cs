@@ -152,16 +152,15 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
 
+    // The counts take every item of the list as one slot, wherever it lies, as the game's do.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveEmptySlot() => m_inventory.Count(InGrid) < m_width * m_height;
+    public bool HaveEmptySlot() => m_inventory.Count < m_width * m_height;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int GetEmptySlots() => m_width * m_height - m_inventory.Count(InGrid);
+    public int GetEmptySlots() => m_width * m_height - m_inventory.Count;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float SlotsUsedPercentage() => m_inventory.Count(InGrid) * 100f / (m_width * m_height);
-
-    private bool InGrid(ItemDrop.ItemData item) => item.m_gridPos.x >= 0 && item.m_gridPos.x < m_width && item.m_gridPos.y >= 0 && item.m_gridPos.y < m_height;
+    public float SlotsUsedPercentage() => m_inventory.Count * 100f / (m_width * m_height);
 
     // The first empty slot of the grid's own rows, from the top or from the bottom; (-1, -1) when full.
     [MethodImpl(MethodImplOptions.NoInlining)]
