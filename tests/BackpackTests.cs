@@ -15,7 +15,6 @@ public class BackpackMod : BaseUnityPlugin
 
 public class BackpackTests
 {
-    private static readonly System.Type Slot = AccessTools.TypeByName("AdvancedEquipment.BackpackSlot");
     private static GameObject prefab;
 
     // A backpack: a BeltStrength item whose drop prefab is a copy named AdvancedBackpack1.
@@ -34,7 +33,7 @@ public class BackpackTests
         return item;
     }
 
-    private static ItemDrop.ItemData Worn(Player player) => (ItemDrop.ItemData)AccessTools.Method(Slot, "Worn").Invoke(null, [player]);
+    private static ItemDrop.ItemData Worn(Player player) => BackpackSlot.Worn(player);
     private static ItemDrop.ItemData Utility(Player player) => (ItemDrop.ItemData)AccessTools.Field(typeof(Humanoid), "m_utilityItem").GetValue(player);
 
     // The panel's backpack cell, shown while the inventory window is open.
@@ -130,7 +129,7 @@ public class BackpackTests
     {
         Host.Start(typeof(BackpackMod));
         Host.Spawn();
-        Assert.True((bool)AccessTools.Property(Slot, "Present").GetValue(null));
+        Assert.True(BackpackSlot.Present);
         Assert.True(BackpackCell().activeSelf);
     }
 }

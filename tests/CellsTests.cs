@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -12,13 +11,8 @@ namespace AdvancedEquipment.Tests;
 
 public class CellsTests
 {
-    private static readonly Type Slots = typeof(AdvancedEquipmentPlugin).Assembly.GetType("AdvancedEquipment.Slots");
-    private const BindingFlags Any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
-    private static Inventory Cells => (Inventory)Slots.GetField("Inv", Any).GetValue(null);
+    private static Inventory Cells => Slots.Inv;
     private static Item At(int x, int y) => Cells.GetItemAt(x, y);
-    private static object Rule(string name, params object[] args) => Slots.GetMethod(name, Any).Invoke(null, args);
-    private static int Count(string name) => (int)Slots.GetProperty(name, Any).GetValue(null);
     private static ConfigEntryBase Setting(string section, string key) => Host.Plugin.Config[section, key];
     private static bool Has(Player player, string effect) => player.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
 
@@ -156,14 +150,14 @@ public class CellsTests
         Assert.Equal("$item_cookedmeat", Assert.Single(player.m_foods).m_shared.m_name);
         Assert.True(Has(player, "Potion_health_minor"));
 
-        Assert.Equal("Alt+1", Rule("KeyText", 0, 2));
-        Assert.Equal("Alt+C", Rule("KeyText", 5, 2));
+        Assert.Equal("Alt+1", Slots.KeyText(0, 2));
+        Assert.Equal("Alt+C", Slots.KeyText(5, 2));
         var text = Setting("Hotkeys", "Food 2 Text");
         text.BoxedValue = "F2";
-        var label = Rule("KeyText", 1, 2);
+        var label = Slots.KeyText(1, 2);
         text.BoxedValue = "";
         Assert.Equal("F2", label);
-        Assert.Equal("", Rule("KeyText", 0, 1));
+        Assert.Equal("", Slots.KeyText(0, 1));
     }
 
     [Fact]
@@ -171,16 +165,16 @@ public class CellsTests
     {
         Host.Spawn();
         var trinket = Game.NewItem("TrinketBronzeHealth");
-        Assert.Equal((0, 0), (Count("AccessoryCells"), Count("AmmoCells")));
+        Assert.Equal((0, 0), (Slots.AccessoryCells, Slots.AmmoCells));
         Assert.False(Accepts(1, 0, trinket));
-        Assert.True((bool)Rule("Accepts", 1, 0, trinket, true));
+        Assert.True(Slots.Accepts(1, 0, trinket, true));
         Assert.False(Accepts(1, 1, Game.NewItem("ArrowWood")));
         int[] accessories = { 2, 3, 4 }, ammo = { 2, 3, 3 };
         for (int tier = 1; tier <= 3; tier++)
         {
             Wear(0, "AdvancedBelt" + tier);
             Wear(1, "AdvancedQuiver" + tier);
-            Assert.Equal((accessories[tier - 1], ammo[tier - 1]), (Count("AccessoryCells"), Count("AmmoCells")));
+            Assert.Equal((accessories[tier - 1], ammo[tier - 1]), (Slots.AccessoryCells, Slots.AmmoCells));
             Assert.Equal(tier == 3, Accepts(4, 0, trinket));
             Assert.Equal(tier > 1, Accepts(3, 1, Game.NewItem("BoltBone")));
         }
@@ -204,8 +198,8 @@ public class CellsTests
         Assert.Equal(40, cap);
     }
 
-    private static bool Accepts(int x, int y, Item item) => (bool)Rule("Accepts", x, y, item, false);
-    private static int Cap(int x, int y, Item item) => (int)Rule("Cap", x, y, item);
+    private static bool Accepts(int x, int y, Item item) => Slots.Accepts(x, y, item);
+    private static int Cap(int x, int y, Item item) => Slots.Cap(x, y, item);
 
     private static void Wear(int row, string prefab)
     {
@@ -260,9 +254,9 @@ public class CellsTests
         File.WriteAllText(Path.Combine(BepInEx.Paths.ConfigPath, AdvancedEquipmentPlugin.Id + ".cfg"),
             "[Hotkeys]\nFood 1 = Z\nFood 2 = X\nPotion 3 = J\nPotion 1 = B + LeftShift\n");
         Host.Start();
-        Assert.Equal("Alt+1", Rule("KeyText", 0, 2));
-        Assert.Equal("X", Rule("KeyText", 1, 2));
-        Assert.Equal("Alt+C", Rule("KeyText", 5, 2));
-        Assert.Equal("Shift+B", Rule("KeyText", 3, 2));
+        Assert.Equal("Alt+1", Slots.KeyText(0, 2));
+        Assert.Equal("X", Slots.KeyText(1, 2));
+        Assert.Equal("Alt+C", Slots.KeyText(5, 2));
+        Assert.Equal("Shift+B", Slots.KeyText(3, 2));
     }
 }

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -10,8 +9,7 @@ namespace AdvancedEquipment.Tests;
 public class GraveTests
 {
     // The mod's own cells (Slots.Inv).
-    private static Inventory Cells => (Inventory)typeof(AdvancedEquipmentPlugin).Assembly.GetType("AdvancedEquipment.Slots")
-        .GetField("Inv", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+    private static Inventory Cells => Slots.Inv;
 
     private static string At(int x, int y)
     {

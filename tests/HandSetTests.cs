@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 using Item = ItemDrop.ItemData;
@@ -11,10 +10,9 @@ namespace AdvancedEquipment.Tests;
 // Jobs 9 and 10: hand sets, the hotbar slot that shows them, and worn pieces parked hidden.
 public class HandSetTests
 {
-    private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
-    private static Inventory Cells => (Inventory)typeof(AdvancedEquipmentPlugin).Assembly.GetType("AdvancedEquipment.Slots").GetField("Inv", Any).GetValue(null);
-    private static Item Worn(Player p, string field) => (Item)typeof(Humanoid).GetField(field, Any).GetValue(p);
+    private static Inventory Cells => Slots.Inv;
+    private static Item Worn(Player p, string field) => Slots.Worn(p, field);
     private static Item Cell(int x, int y) => Cells.GetItemAt(x, y);
     private static void Use(Player p, Item item) => p.UseItem(p.GetInventory(), item, true);
     private static bool Hidden(Player p, Item item) => p.GetInventory().ContainsItem(item) && item.m_gridPos.y >= 200;
