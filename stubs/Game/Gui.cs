@@ -231,9 +231,12 @@ public class InventoryGui : MonoBehaviour
     // The slot element the grids copy: a back image with the icon, texts and marks as children.
     private GameObject ElementPrefab()
     {
+        // Active, as a prefab asset is, but under an inactive holder that keeps it out of the scene.
+        var holder = new GameObject("Prefabs", typeof(RectTransform));
+        holder.SetActive(false);
+        holder.transform.SetParent(transform, false);
         var prefab = new GameObject("InventoryElement", typeof(RectTransform));
-        prefab.SetActive(false);
-        prefab.transform.SetParent(transform, false);
+        prefab.transform.SetParent(holder.transform, false);
         ((RectTransform)prefab.transform).sizeDelta = new Vector2(64f, 64f);
         prefab.AddComponent<Image>();
         var element = prefab.AddComponent<InventoryElement>();
