@@ -16,18 +16,6 @@ public class CellsTests
     private static ConfigEntryBase Setting(string section, string key) => Host.Plugin.Config[section, key];
     private static bool Has(Player player, string effect) => player.GetSEMan().HaveStatusEffect(effect.GetStableHashCode());
 
-    // The right-click use from the inventory window, then 60 frames (1.2 s, past the equip time).
-    private static void Use(Player player, Item item, Inventory from = null)
-    {
-        player.UseItem(from ?? player.GetInventory(), item, true);
-        EngineLoop.Run(60);
-    }
-
-    private static void PickUp(Player player, string prefab, int stack)
-    {
-        var drop = ItemDrop.DropItem(Game.NewItem(prefab, stack), stack, player.transform.position, Quaternion.identity);
-        Assert.True(player.Pickup(drop.gameObject));
-    }
 
     [Fact]
     public void BeltIsWornInItsCellAndCarriesAccessories()
@@ -35,30 +23,30 @@ public class CellsTests
         var player = Host.Spawn();
         var inv = player.GetInventory();
         var belt = Host.Give(player, "AdvancedBelt1");
-        Use(player, belt);
+        Host.Use(player, belt);
         Assert.Same(belt, At(0, 0));
         Assert.False(inv.ContainsItem(belt));
         var strength = Host.Give(player, "BeltStrength");
         var key = Host.Give(player, "CryptKey");
-        Use(player, strength);
-        Use(player, key);
+        Host.Use(player, strength);
+        Host.Use(player, key);
         Assert.Same(strength, At(1, 0));
         Assert.Same(key, At(2, 0));
         Assert.True(Has(player, "BeltStrength"));
         Assert.True(inv.HaveItem("$item_cryptkey"));
         var lantern = Host.Give(player, "Lantern");
-        Use(player, lantern);
+        Host.Use(player, lantern);
         Assert.Equal("The belt is full.", MessageHud.instance.m_messages.Last());
         Assert.True(inv.ContainsItem(lantern));
 
         var belt2 = Host.Give(player, "AdvancedBelt2");
-        Use(player, belt2);
+        Host.Use(player, belt2);
         Assert.Same(belt2, At(0, 0));
         Assert.True(inv.ContainsItem(belt));
-        Use(player, lantern);
+        Host.Use(player, lantern);
         Assert.Same(lantern, At(3, 0));
 
-        Use(player, belt2, Cells);
+        Host.Use(player, belt2, Cells);
         Assert.Empty(Cells.GetAllItems());
         Assert.All(new[] { belt2, strength, key, lantern }, i => Assert.True(inv.ContainsItem(i)));
         Assert.False(Has(player, "BeltStrength"));
@@ -74,14 +62,14 @@ public class CellsTests
         try
         {
             var quiver = Host.Give(player, "AdvancedQuiver1");
-            Use(player, quiver);
+            Host.Use(player, quiver);
             Assert.Same(quiver, At(0, 1));
             var arrows = Host.Give(player, "ArrowWood", 100);
-            Use(player, arrows);
-            Use(player, Host.Give(player, "ArrowWood", 100));
+            Host.Use(player, arrows);
+            Host.Use(player, Host.Give(player, "ArrowWood", 100));
             Assert.Equal(new[] { 150, 50 }, new[] { At(1, 1).m_stack, At(2, 1).m_stack });
             var bolts = Host.Give(player, "BoltBone", 10);
-            Use(player, bolts);
+            Host.Use(player, bolts);
             Assert.Equal("The quiver is full.", MessageHud.instance.m_messages.Last());
             Assert.True(inv.ContainsItem(bolts));
             Assert.Equal(1f + 20f + 1f, inv.GetTotalWeight(), 3);
@@ -93,9 +81,9 @@ public class CellsTests
             Assert.Equal(149, At(1, 1).m_stack);
 
             var quiver3 = Host.Give(player, "AdvancedQuiver3");
-            Use(player, quiver3);
+            Host.Use(player, quiver3);
             Assert.Same(quiver3, At(0, 1));
-            Use(player, bolts);
+            Host.Use(player, bolts);
             Assert.Equal((10, false), (At(3, 1).m_stack, inv.ContainsItem(bolts)));
             Assert.Equal(1f + 1f + (149 + 50 + 10) * 0.1f / 2f + 2f, inv.GetTotalWeight(), 3);
         }
@@ -110,14 +98,14 @@ public class CellsTests
     {
         var player = Host.Spawn();
         var inv = player.GetInventory();
-        PickUp(player, "CookedMeat", 15);
-        PickUp(player, "MeadHealthMinor", 4);
-        PickUp(player, "ArrowWood", 80);
+        Host.PickUp(player, "CookedMeat", 15);
+        Host.PickUp(player, "MeadHealthMinor", 4);
+        Host.PickUp(player, "ArrowWood", 80);
         Assert.Equal(15, At(0, 2).m_stack);
         Assert.Equal(4, At(3, 2).m_stack);
         Assert.Equal(80, At(0, 1).m_stack);
         Assert.Empty(inv.GetAllItems());
-        PickUp(player, "ArrowWood", 30);
+        Host.PickUp(player, "ArrowWood", 30);
         Assert.Equal(100, At(0, 1).m_stack);
         Assert.Equal(10, inv.CountItems("$item_arrow_wood"));
 
@@ -125,7 +113,7 @@ public class CellsTests
         auto.BoxedValue = false;
         try
         {
-            PickUp(player, "CookedMeat", 5);
+            Host.PickUp(player, "CookedMeat", 5);
             Assert.Equal(5, inv.CountItems("$item_cookedmeat"));
             Assert.Equal(15, At(0, 2).m_stack);
         }
@@ -140,10 +128,10 @@ public class CellsTests
     {
         var player = Host.Spawn();
         var hotbar = Host.Give(player, "CookedDeerMeat", 3);
-        PickUp(player, "CookedMeat", 5);
-        PickUp(player, "MeadHealthMinor", 2);
-        Press(KeyCode.LeftAlt, KeyCode.Alpha1);
-        Press(KeyCode.LeftAlt, KeyCode.Z);
+        Host.PickUp(player, "CookedMeat", 5);
+        Host.PickUp(player, "MeadHealthMinor", 2);
+        Host.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
+        Host.Press(KeyCode.LeftAlt, KeyCode.Z);
         Assert.Equal(4, At(0, 2).m_stack);
         Assert.Equal(1, At(3, 2).m_stack);
         Assert.Equal(3, hotbar.m_stack);
@@ -215,19 +203,19 @@ public class CellsTests
     {
         var player = Host.Spawn();
         var inv = player.GetInventory();
-        Use(player, Host.Give(player, "AdvancedBelt2"));
+        Host.Use(player, Host.Give(player, "AdvancedBelt2"));
         var pieces = new[] { "BeltStrength", "CryptKey", "Lantern" }.Select(p => Host.Give(player, p)).ToArray();
-        foreach (var piece in pieces) Use(player, piece);
+        foreach (var piece in pieces) Host.Use(player, piece);
         Assert.Equal(pieces, new[] { At(1, 0), At(2, 0), At(3, 0) });
         var belt1 = Host.Give(player, "AdvancedBelt1");
-        Use(player, belt1);
+        Host.Use(player, belt1);
         EngineLoop.Run(50);
         Assert.True(inv.ContainsItem(pieces[2]));
         Assert.Null(At(3, 0));
 
         while (inv.GetEmptySlots() > 1) Host.Give(player, "Ruby");
         int before = ItemDrop.s_instances.Count;
-        Use(player, belt1, Cells);
+        Host.Use(player, belt1, Cells);
         Assert.True(inv.ContainsItem(belt1));
         Assert.Empty(Cells.GetAllItems());
         var dropped = ItemDrop.s_instances.Skip(before).Select(d => d.m_itemData.m_shared.m_name);
@@ -236,13 +224,6 @@ public class CellsTests
         Assert.False(Has(player, "BeltStrength"));
     }
 
-    private static void Press(params KeyCode[] keys)
-    {
-        ZInput.Press(keys);
-        EngineLoop.Frame();
-        ZInput.Release(keys);
-        EngineLoop.Frame();
-    }
 
     // The old single keys (food Z, C, V; potion B, N, J) stored in the file give way to the defaults.
     [Fact]

@@ -18,18 +18,7 @@ public class GraveTests
     }
 
     // Used from the inventory as a right click does, then the action queue's second passes.
-    private static void Use(Player player, string prefab, int stack = 1)
-    {
-        player.UseItem(player.GetInventory(), Host.Give(player, prefab, stack), true);
-        EngineLoop.Run(60);
-    }
-
-    private static void SwapKey()
-    {
-        ZInput.Press(KeyCode.Y);
-        EngineLoop.Run(2);
-        ZInput.Release(KeyCode.Y);
-    }
+    private static void Use(Player player, string prefab, int stack = 1) => Host.Use(player, Host.Give(player, prefab, stack));
 
     private static string Name(ItemDrop.ItemData item) => item?.m_dropPrefab.name;
 
@@ -72,8 +61,8 @@ public class GraveTests
             var bow = Host.Give(player, "Bow");
             player.GetInventory().RemoveItem(bow);
             Assert.True(Cells.AddItem(bow, new Vector2i(4, 3)));
-            SwapKey();
-            SwapKey();
+            Host.Press(KeyCode.Y);
+            Host.Press(KeyCode.Y);
             Assert.Equal("Bow", Name(player.GetLeftItem()));
             Assert.Equal(new[] { "ArrowWood 200", "200", "1" }, new[] { At(1, 1), player.m_customData["ae_big"], player.m_customData["ae_sel"] });
             Assert.False(string.IsNullOrEmpty(player.m_customData["ae_inv"]));
@@ -99,7 +88,7 @@ public class GraveTests
     public void DeathPutsTheCellsInTheGraveAndTakingAllPutsEverythingBack()
     {
         var player = Dressed(Kit.Concat(new[] { "HelmetBronze", "SwordIron", "ShieldWood" }).ToArray());
-        SwapKey();
+        Host.Press(KeyCode.Y);
         Assert.Equal("SwordIron", Name(player.GetRightItem()));
 
         player.OnDeath();

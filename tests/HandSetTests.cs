@@ -10,7 +10,6 @@ namespace AdvancedEquipment.Tests;
 // Jobs 9 and 10: hand sets, the hotbar slot that shows them, and worn pieces parked hidden.
 public class HandSetTests
 {
-
     private static Inventory Cells => Slots.Inv;
     private static Item Worn(Player p, string field) => Slots.Worn(p, field);
     private static Item Cell(int x, int y) => Cells.GetItemAt(x, y);
@@ -18,8 +17,6 @@ public class HandSetTests
     private static bool Hidden(Player p, Item item) => p.GetInventory().ContainsItem(item) && item.m_gridPos.y >= 200;
     private static List<string> Messages => MessageHud.instance.m_messages;
 
-    private static void Frames(int n) { for (int i = 0; i < n; i++) EngineLoop.Frame(); }
-    private static void Key(KeyCode key) { ZInput.Press(key); Frames(1); ZInput.Release(key); Frames(1); }
 
     // Drops the item (its whole stack) on a cell of the extra grid, as the inventory window does.
     private static bool Drop(Player p, Item item, int x)
@@ -33,7 +30,7 @@ public class HandSetTests
     private static InventoryElement[] Shown(InventoryGrid grid)
     {
         InventoryGui.instance.Show();
-        Frames(1);
+        EngineLoop.Run(1);
         InventoryGui.instance.Hide();
         return grid.GetComponentsInChildren<InventoryElement>(true);
     }
@@ -58,13 +55,13 @@ public class HandSetTests
         Assert.Equal("Bow", bow.m_dropPrefab.name);
         Assert.False(p.GetInventory().GetAllItems().Exists(i => i.m_dropPrefab.name == "Bow"));
 
-        Key(KeyCode.Y);
+        Host.Press(KeyCode.Y);
         Assert.Same(sword, Worn(p, "m_rightItem"));
         Assert.Same(shield, Worn(p, "m_leftItem"));
         Assert.True(Hidden(p, sword) && Hidden(p, shield));
         Assert.Null(Cell(1, 3));
 
-        Key(KeyCode.Y);
+        Host.Press(KeyCode.Y);
         Assert.Null(Worn(p, "m_rightItem"));
         Assert.Same(bow, Worn(p, "m_leftItem"));
         Assert.True(Hidden(p, bow));
@@ -73,7 +70,7 @@ public class HandSetTests
 
         // Putting the bow away returns it to its cell.
         p.UnequipItem(bow);
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.Same(bow, Cell(4, 3));
         Assert.False(p.GetInventory().ContainsItem(bow));
     }
@@ -83,10 +80,10 @@ public class HandSetTests
     {
         var p = Host.Spawn();
         var axe = Host.Give(p, "AxeBronze");
-        Key(KeyCode.Alpha1);
+        Host.Press(KeyCode.Alpha1);
         Assert.Same(axe, Worn(p, "m_rightItem"));
         Assert.Equal(new Vector2i(0, 0), axe.m_gridPos);
-        Key(KeyCode.Alpha1);
+        Host.Press(KeyCode.Alpha1);
         Assert.Null(Worn(p, "m_rightItem"));
     }
 
@@ -109,9 +106,9 @@ public class HandSetTests
         Assert.Equal(new Color32(0, 0, 255, 255), (Color32)pixels.GetPixel(100, 100));
         Assert.False(token.m_equipped);
 
-        Key(KeyCode.Alpha1);
+        Host.Press(KeyCode.Alpha1);
         Assert.Same(sword, Worn(p, "m_rightItem"));
-        Key(KeyCode.Alpha1);
+        Host.Press(KeyCode.Alpha1);
         Assert.Same(bow, Worn(p, "m_leftItem"));
         token = Bound(p);
         Assert.True(token.m_equipped);
@@ -128,7 +125,7 @@ public class HandSetTests
     // The one item the hotbar binds to slot 1.
     private static Item Bound(Player p)
     {
-        Frames(1);
+        EngineLoop.Run(1);
         var bound = new List<Item>();
         p.GetInventory().GetBoundItems(bound);
         return Assert.Single(bound, i => i.m_gridPos == new Vector2i(0, 0));
@@ -144,9 +141,9 @@ public class HandSetTests
         Use(p, sword);
         // The drawn sword lies hidden in the inventory and takes no slot; the ruby lying in the
         // reserved cell moves to a free slot at the next check.
-        Key(KeyCode.Y);
+        Host.Press(KeyCode.Y);
         Assert.True(Hidden(p, sword));
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.NotEqual(new Vector2i(0, 0), ruby.m_gridPos);
         Assert.Null(inv.GetItemAt(0, 0));
         Assert.False(inv.AddItem(Game.NewItem("Iron"), new Vector2i(0, 0)));
@@ -167,9 +164,9 @@ public class HandSetTests
         // With both sets empty again the cell is free.
         Assert.True(inv.RemoveItem(inv.GetItemAt(5, 3)));
         p.UnequipItem(sword);
-        Frames(1);
+        EngineLoop.Run(1);
         p.UseItem(Cells, sword, true);
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.True(inv.AddItem(Game.NewItem("Iron"), new Vector2i(0, 0)));
     }
 
@@ -182,7 +179,7 @@ public class HandSetTests
         var cape = Host.Give(p, "CapeDeerHide");
         Use(p, helmet);
         Use(p, cape);
-        Frames(120);
+        EngineLoop.Run(120);
         Assert.Same(helmet, Worn(p, "m_helmetItem"));
         Assert.True(Hidden(p, helmet) && Hidden(p, cape));
 
@@ -193,19 +190,19 @@ public class HandSetTests
         Assert.Equal(new[] { ruby.GetIcon() }, Shown(InventoryGui.instance.m_playerGrid).Where(e => e.m_icon.enabled).Select(e => e.m_icon.sprite));
 
         Use(p, cape);
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.Null(Worn(p, "m_shoulderItem"));
         Assert.Equal(new Vector2i(1, 0), cape.m_gridPos);
 
         // A broken piece taken off stays hidden in its slot until another is worn there.
         helmet.m_durability = 0f;
         Use(p, helmet);
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.Null(Worn(p, "m_helmetItem"));
         Assert.True(Hidden(p, helmet));
         var other = Host.Give(p, "HelmetBronze");
         Use(p, other);
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.True(Hidden(p, other));
         Assert.Equal(new Vector2i(2, 0), helmet.m_gridPos);
     }
@@ -217,7 +214,7 @@ public class HandSetTests
         var chest = Host.Give(p, "ArmorBronzeChest");
         var atgeir = Host.Give(p, "AtgeirBronze");
         Use(p, chest);
-        Frames(60);
+        EngineLoop.Run(60);
         Use(p, Host.Give(p, "SwordIron"));
         Use(p, Host.Give(p, "ShieldWood"));
         Fill(p);
@@ -229,7 +226,7 @@ public class HandSetTests
         Assert.True(p.GetInventory().ContainsItem(atgeir));
         Messages.Clear();
         Use(p, chest);
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.Contains("$msg_noroom", Messages);
         Assert.Same(chest, Worn(p, "m_chestItem"));
         Assert.True(Hidden(p, chest));
@@ -263,7 +260,7 @@ public class HandSetTests
         // A pickaxe is a tool, not a set weapon: the game equips it.
         var pickaxe = Give("PickaxeIron");
         Use(p, pickaxe);
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.Same(pickaxe, Worn(p, "m_rightItem"));
         Assert.Equal("AtgeirBronze,-,-,-", Names());
     }

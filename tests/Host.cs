@@ -57,6 +57,30 @@ internal static class Host
         return item;
     }
 
+    // The right-click use from the inventory window, then 60 frames (1.2 s, past the equip time).
+    internal static void Use(Player player, ItemDrop.ItemData item, Inventory from = null)
+    {
+        player.UseItem(from ?? player.GetInventory(), item, true);
+        EngineLoop.Run(60);
+    }
+
+    // Drops a stack in front of the player and picks it up, as the game does, then runs a frame.
+    internal static void PickUp(Player player, string prefab, int stack)
+    {
+        var drop = ItemDrop.DropItem(Game.NewItem(prefab, stack), stack, player.transform.position, Quaternion.identity);
+        Assert.True(player.Pickup(drop.gameObject));
+        EngineLoop.Frame();
+    }
+
+    // Keys held for one frame, then let go.
+    internal static void Press(params KeyCode[] keys)
+    {
+        ZInput.Press(keys);
+        EngineLoop.Frame();
+        ZInput.Release(keys);
+        EngineLoop.Frame();
+    }
+
     internal static bool Logged(string text) { lock (Log) return Log.Exists(line => line.Contains(text)); }
 
     // Runs a static method of this assembly ("Class.Method") in a process of its own; its output.

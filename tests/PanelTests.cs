@@ -11,7 +11,7 @@ namespace AdvancedEquipment.Tests;
 public class PanelTests
 {
     private const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-    private static Inventory Cells => (Inventory)typeof(AdvancedEquipmentPlugin).Assembly.GetType("AdvancedEquipment.Slots").GetField("Inv", Any).GetValue(null);
+    private static Inventory Cells => Slots.Inv;
     private static ItemDrop.ItemData Held => (ItemDrop.ItemData)typeof(InventoryGui).GetField("m_dragItem", Any).GetValue(InventoryGui.instance);
     private static Transform Panel => InventoryGui.instance.m_player.Find("AE_Panel");
     private static InventoryElement Cell(string name) => Panel.GetComponentsInChildren<InventoryElement>(true).First(e => e.name == "AE " + name);
@@ -24,16 +24,11 @@ public class PanelTests
         .First(e => e.m_pos.x == x && e.m_pos.y == y);
     private static InventoryElement Slot(ItemDrop.ItemData item) => Slot(item.m_gridPos.x, item.m_gridPos.y);
 
-    private static void Frames(int n)
-    {
-        for (int i = 0; i < n; i++) EngineLoop.Frame();
-    }
-
     private static void Press(Component cell, bool right = false)
     {
         var button = right ? PointerEventData.InputButton.Right : PointerEventData.InputButton.Left;
         cell.GetComponent<UIInputHandler>().OnPointerDown(new PointerEventData(EventSystem.current) { button = button });
-        Frames(1);
+        EngineLoop.Run(1);
     }
 
     // Picks the item up from the inventory and puts it down on the panel's cell.
@@ -50,12 +45,6 @@ public class PanelTests
         Host.Plugin.Config["Panel", "OffsetY"].BoxedValue = y;
     }
 
-    private static void Use(Player player, ItemDrop.ItemData item)
-    {
-        player.UseItem(player.GetInventory(), item, true);
-        Frames(60);
-    }
-
     // A fresh player with the inventory open and the panel unfolded and shown.
     private static Player Open()
     {
@@ -63,7 +52,7 @@ public class PanelTests
         PlayerPrefs.SetInt("AE_PanelHidden", 0);
         var player = Host.Spawn();
         InventoryGui.instance.Show();
-        Frames(1);
+        EngineLoop.Run(1);
         return player;
     }
 
@@ -73,9 +62,9 @@ public class PanelTests
         var player = Open();
         Assert.Equal(276.8f, FrameHeight, 2);
         var belt = Host.Give(player, "AdvancedBelt1");
-        Use(player, belt);
+        Host.Use(player, belt);
         var quiver = Host.Give(player, "AdvancedQuiver2");
-        Use(player, quiver);
+        Host.Use(player, quiver);
         Assert.True(Cell("Utility").m_icon.sprite == belt.GetIcon() && Cell("Utility").m_equiped.enabled);
         Assert.Equal(belt.m_shared.m_name, Cell("Utility").m_tooltip.m_topic);
         Assert.True(Cell("Cell 0,1").m_icon.sprite == quiver.GetIcon());
@@ -91,7 +80,7 @@ public class PanelTests
         Assert.Equal(new[] { "Alt+1", "Alt+Z" }, new[] { "0,2", "3,2" }.Select(c => Cell("Cell " + c).transform.Find("binding").GetComponent<TMPro.TMP_Text>().text));
 
         var meat = Host.Give(player, "CookedMeat", 5);
-        Frames(1);
+        EngineLoop.Run(1);
         Drop(meat, "Cell 1,2");
         Assert.Null(Held);
         Assert.False(player.GetInventory().ContainsItem(meat));
@@ -101,13 +90,13 @@ public class PanelTests
         Assert.Equal(meat.m_shared.m_name, Cell("Cell 1,2").m_tooltip.m_topic);
 
         Button("Fold").onClick.Invoke();
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.Equal(0, PlayerPrefs.GetInt("AE_BottomOpen", 1));
         Assert.False(Cell("Cell 1,0").gameObject.activeSelf || Cell("Cell 0,1").gameObject.activeSelf);
         Assert.True(Cell("Cell 1,2").gameObject.activeSelf);
         Assert.Equal(220f, FrameHeight, 2);
         Button("Fold").onClick.Invoke();
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.True(Cell("Cell 1,0").gameObject.activeSelf);
         InventoryGui.instance.Hide();
     }
@@ -117,13 +106,13 @@ public class PanelTests
     {
         var player = Open();
         var helmet = Host.Give(player, "HelmetBronze");
-        Frames(1);
+        EngineLoop.Run(1);
         Drop(helmet, "Helmet");
         Assert.True(player.IsItemEquiped(helmet) && Held == null);
         Assert.True(Cell("Helmet").m_icon.sprite == helmet.GetIcon() && Cell("Helmet").m_equiped.enabled);
         // A right press takes it off through the action queue.
         Press(Cell("Helmet"), true);
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.False(player.IsItemEquiped(helmet));
         Assert.Equal("Helmet", Cell("Helmet").m_tooltip.m_topic);
         // A left press on a worn piece takes it off and picks it up.
@@ -139,7 +128,7 @@ public class PanelTests
         Drop(helmet, "Helmet");
         helmet.m_durability = 0f;
         player.UnequipItem(helmet);
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.True(helmet.m_gridPos.y >= 100 && Cell("Helmet").m_icon.sprite == helmet.GetIcon());
         Assert.True(!Cell("Helmet").m_equiped.enabled && Cell("Helmet").m_durability.gameObject.activeSelf);
         Press(Cell("Helmet"));
@@ -148,7 +137,7 @@ public class PanelTests
         Press(Slot(helmet));
 
         var meat = Host.Give(player, "CookedMeat", 5);
-        Frames(1);
+        EngineLoop.Run(1);
         Drop(meat, "Cell 0,2");
         Press(Cell("Cell 0,2"), true);
         Assert.Single(player.m_foods);
@@ -168,7 +157,7 @@ public class PanelTests
         var player = Open();
         var sword = Host.Give(player, "SwordIron");
         var shield = Host.Give(player, "ShieldWood");
-        Frames(1);
+        EngineLoop.Run(1);
         Press(Slot(sword));
         var red = new Color(1f, 0.55f, 0.55f, 0.7f);
         Assert.Equal(new[] { red, red }, new[] { Back("Helmet"), Back("Cell 0,2") });
@@ -194,17 +183,17 @@ public class PanelTests
 
         // With a belt on, the utility cell takes it out and holds it; a held belt is worn again.
         var belt = Host.Give(player, "AdvancedBelt1");
-        Use(player, belt);
+        Host.Use(player, belt);
         Press(Cell("Utility"));
         Assert.Same(belt, Held);
         Assert.False(Cell("Cell 1,0").gameObject.activeSelf);
         Press(Cell("Utility"));
-        Frames(60);
+        EngineLoop.Run(60);
         Assert.Same(belt, Cells.GetItemAt(0, 0));
         // A trinket dropped on an accessory cell and a lantern on the utility figure fill the
         // belt's two cells; a utility item dropped then stays held.
         var items = new[] { "TrinketBronzeHealth", "Lantern", "BeltStrength" }.Select(p => Host.Give(player, p)).ToArray();
-        Frames(1);
+        EngineLoop.Run(1);
         Drop(items[0], "Cell 1,0");
         Drop(items[1], "Utility");
         MessageHud.instance.m_messages.Clear();
@@ -221,7 +210,7 @@ public class PanelTests
         Open();
         Assert.Equal(new Vector2(700f, 0f), ((RectTransform)Panel).anchoredPosition);
         Button("Hide").onClick.Invoke();
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.Equal(1, PlayerPrefs.GetInt("AE_PanelHidden", 0));
         Assert.False(Panel.Find("Body").gameObject.activeSelf);
         Assert.Equal(Vector2.zero, ((RectTransform)Panel.Find("Column")).anchoredPosition);
@@ -229,11 +218,11 @@ public class PanelTests
         InventoryGui.instance.Hide();
         Offsets(20f, 30f);
         InventoryGui.instance.Show();
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.False(Panel.Find("Body").gameObject.activeSelf);
         Assert.Equal(new Vector2(720f, -30f), ((RectTransform)Panel).anchoredPosition);
         Button("Hide").onClick.Invoke();
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.True(Panel.Find("Body").gameObject.activeSelf);
         Assert.Equal(new Vector2(266f, 0f), ((RectTransform)Panel.Find("Column")).anchoredPosition);
         Offsets(0f, 0f);
@@ -248,10 +237,10 @@ public class PanelTests
         var player = Open();
         Object.DestroyImmediate(InventoryGui.instance.gameObject);
         new GameObject("InventoryGui", typeof(RectTransform)).AddComponent<InventoryGui>().Show();
-        Frames(1);
+        EngineLoop.Run(1);
         Assert.Equal(25, Panel.GetComponentsInChildren<InventoryElement>(true).Length);
         var meat = Host.Give(player, "CookedMeat", 5);
-        Frames(1);
+        EngineLoop.Run(1);
         Drop(meat, "Cell 2,2");
         Assert.Equal(5, Cells.GetItemAt(2, 2).m_stack);
     }

@@ -17,28 +17,13 @@ public class QuickBarTests
     private static float X(int i) => ((RectTransform)Cell(i).transform).anchoredPosition.x;
     private static ConfigEntryBase Setting(string key) => Host.Plugin.Config["Hud", key];
 
-    // Drops a stack in front of the player and picks it up, as the game does, then runs a frame.
-    private static void PickUp(Player player, string prefab, int stack)
-    {
-        var drop = ItemDrop.DropItem(Game.NewItem(prefab, stack), stack, Vector3.zero, Quaternion.identity);
-        Assert.True(player.Pickup(drop.gameObject));
-        EngineLoop.Frame();
-    }
-
-    private static void Press(params KeyCode[] keys)
-    {
-        ZInput.Press(keys);
-        EngineLoop.Frame();
-        ZInput.Release(keys);
-        EngineLoop.Frame();
-    }
 
     [Fact]
     public void BarShowsTheFoodAndPotionCellsWithCountsAndKeys()
     {
         var player = Host.Spawn();
         Assert.False(Bar.gameObject.activeSelf);
-        PickUp(player, "CookedMeat", 2);
+        Host.PickUp(player, "CookedMeat", 2);
         Assert.True(Bar.gameObject.activeSelf);
         Assert.Equal(6, Bar.childCount);
         Assert.True(Shows(0));
@@ -54,9 +39,9 @@ public class QuickBarTests
         Assert.True(((RectTransform)Cell(0)).anchoredPosition.y > ((RectTransform)Cell(3)).anchoredPosition.y);
 
         // The count follows the stack: more picked up, one eaten with its key.
-        PickUp(player, "CookedMeat", 3);
+        Host.PickUp(player, "CookedMeat", 3);
         Assert.Equal("5", Count(0));
-        Press(KeyCode.LeftAlt, KeyCode.Alpha1);
+        Host.Press(KeyCode.LeftAlt, KeyCode.Alpha1);
         Assert.Equal("4", Count(0));
         Assert.True(Bar.gameObject.activeSelf);
     }
@@ -65,13 +50,13 @@ public class QuickBarTests
     public void BarHidesWhenAllCellsAreEmptyOrItIsOff()
     {
         var player = Host.Spawn();
-        PickUp(player, "MeadHealthMinor", 1);
+        Host.PickUp(player, "MeadHealthMinor", 1);
         Assert.True(Bar.gameObject.activeSelf);
         Assert.Equal("1", Count(3));
-        Press(KeyCode.LeftAlt, KeyCode.Z);
+        Host.Press(KeyCode.LeftAlt, KeyCode.Z);
         Assert.False(Bar.gameObject.activeSelf);
 
-        PickUp(player, "CookedDeerMeat", 1);
+        Host.PickUp(player, "CookedDeerMeat", 1);
         Assert.True(Bar.gameObject.activeSelf);
         Assert.False(Shows(3));
         try
@@ -91,7 +76,7 @@ public class QuickBarTests
     public void GuardianPowerPanelAndGapPushTheCellsRight()
     {
         var player = Host.Spawn();
-        PickUp(player, "CookedMeat", 1);
+        Host.PickUp(player, "CookedMeat", 1);
         try
         {
             Assert.Equal(82.5f + 8f + 22.5f, X(0), 3);
@@ -130,7 +115,7 @@ public class QuickBarTests
         Host.Plugin.Config["Hotkeys", "Food 1 Text"].BoxedValue = "Ctrl+Shift+1";
         Setting("Quick bar lift").BoxedValue = 10f;
         var player = Host.Spawn();
-        PickUp(player, "CookedMeat", 1);
+        Host.PickUp(player, "CookedMeat", 1);
         var key = Cell(0).Find("AE_key").GetComponent<TMP_Text>();
         Assert.Equal("Ctrl+Shift+1", key.text);
         // 12 characters at size 14 are 84 px: 14 x 41 / 84 = 6.83, rounded down to 6.8.
