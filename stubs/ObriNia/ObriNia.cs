@@ -45,6 +45,7 @@ public static class ModReport
 {
     public const string Command = "obrinia";
     private const string ConsoleKey = "ObriNia.Hub.Console.v1";
+    private static ManualLogSource log;
 
     public static void RegisterCommand()
     {
@@ -77,7 +78,7 @@ public static class ModReport
         {
             terminal.AddString(line);
         }
-        Logger.CreateLogSource("ObriNia").LogInfo("\n" + block);
+        (log ??= Logger.CreateLogSource("ObriNia")).LogInfo("\n" + block);
         if (!(AppDomain.CurrentDomain.GetData(ConsoleKey) is Dictionary<string, object> shared))
         {
             shared = new Dictionary<string, object>();
