@@ -155,14 +155,16 @@ public class Humanoid : Character
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsItemEquiped(ItemDrop.ItemData item)
     {
-        return item != null && (m_rightItem == item || m_leftItem == item || m_helmetItem == item || m_chestItem == item || m_legItem == item
-            || m_shoulderItem == item || m_utilityItem == item || m_trinketItem == item || m_ammoItem == item);
+        return item != null && Array.IndexOf(WornItems(), item) >= 0;
     }
+
+    // Every equip field's item, the empty ones as null.
+    protected ItemDrop.ItemData[] WornItems() => new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem };
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipAllItems()
     {
-        foreach (var item in new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem })
+        foreach (var item in WornItems())
         {
             UnequipItem(item, false);
         }
@@ -446,7 +448,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UnequipDeathDropItems()
     {
-        foreach (var item in new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem, m_ammoItem })
+        foreach (var item in WornItems())
         {
             UnequipItem(item, false);
         }
