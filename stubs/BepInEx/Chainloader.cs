@@ -16,8 +16,6 @@ public class PluginInfo
 
     public BaseUnityPlugin Instance { get; internal set; }
 
-    public string Location { get; internal set; }
-
     public string TypeName { get; internal set; }
 
     internal Type Type { get; set; }
@@ -39,7 +37,6 @@ public class PluginInfo
         {
             Metadata = metadata,
             Dependencies = type.GetCustomAttributes<BepInDependency>().ToList(),
-            Location = type.Assembly.Location,
             TypeName = type.FullName,
             Type = type,
         };
@@ -77,26 +74,7 @@ public static class Chainloader
             batch.Add(info);
         }
 
-        var order = Order(batch, log);
-
-        // A plug-in whose hard dependency is missing (or itself skipped) is not loaded.
-        var skipped = new HashSet<string>();
-        foreach (var info in order)
-        {
-            foreach (var dependency in info.Dependencies)
-            {
-                if (dependency.Hard && (!PluginInfos.ContainsKey(dependency.DependencyGUID) || skipped.Contains(dependency.DependencyGUID)))
-                {
-                    log.LogError("Could not load [" + info + "]: it needs " + dependency.DependencyGUID + ", which is missing.");
-                    skipped.Add(info.Metadata.GUID);
-                    break;
-                }
-            }
-        }
-        foreach (var guid in skipped)
-        {
-            PluginInfos.Remove(guid);
-        }
+        var order = Order(batch);
 
         if (ManagerObject == null)
         {
@@ -106,10 +84,6 @@ public static class Chainloader
 
         foreach (var info in order)
         {
-            if (skipped.Contains(info.Metadata.GUID))
-            {
-                continue;
-            }
             log.LogInfo("Loading [" + info + "]");
             try
             {
@@ -150,7 +124,7 @@ public static class Chainloader
     }
 
     // Dependencies present in the batch come first; otherwise the given order is kept.
-    private static List<PluginInfo> Order(List<PluginInfo> batch, Logging.ManualLogSource log)
+    private static List<PluginInfo> Order(List<PluginInfo> batch)
     {
         var byGuid = batch.ToDictionary(info => info.Metadata.GUID);
         var order = new List<PluginInfo>();
@@ -164,9 +138,9 @@ public static class Chainloader
             {
                 return;
             }
+            // A cycle is left in the given order.
             if (!visiting.Add(guid))
             {
-                log.LogWarning("Dependency cycle through [" + info + "]; loading it in the given order.");
                 return;
             }
             foreach (var dependency in info.Dependencies)

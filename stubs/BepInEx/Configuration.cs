@@ -32,10 +32,6 @@ public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
 
     public override int GetHashCode() => (Section.GetHashCode() * 397) ^ Key.GetHashCode();
 
-    public static bool operator ==(ConfigDefinition left, ConfigDefinition right) => left?.Equals(right) ?? right is null;
-
-    public static bool operator !=(ConfigDefinition left, ConfigDefinition right) => !(left == right);
-
     public override string ToString() => Section + "." + Key;
 
     // Names are trimmed and must not hold characters that would break the file.
@@ -60,7 +56,6 @@ public class ConfigDescription
     {
         Description = description ?? "";
         AcceptableValues = acceptableValues;
-        Tags = tags ?? Array.Empty<object>();
     }
 
     public static ConfigDescription Empty { get; } = new ConfigDescription("");
@@ -68,22 +63,15 @@ public class ConfigDescription
     public string Description { get; }
 
     public AcceptableValueBase AcceptableValues { get; }
-
-    public object[] Tags { get; }
 }
 
 public abstract class AcceptableValueBase
 {
     protected AcceptableValueBase(Type valueType)
     {
-        ValueType = valueType;
     }
 
-    public Type ValueType { get; }
-
     public abstract object Clamp(object value);
-
-    public abstract bool IsValid(object value);
 
     // One comment line for the file.
     public abstract string ToDescriptionString();
@@ -122,11 +110,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         return typed;
     }
 
-    public override bool IsValid(object value)
-    {
-        return value is T typed && MinValue.CompareTo(typed) <= 0 && MaxValue.CompareTo(typed) >= 0;
-    }
-
     public override string ToDescriptionString()
     {
         return "# Range: " + TomlTypeConverter.ConvertToString(MinValue, typeof(T)) + " to " + TomlTypeConverter.ConvertToString(MaxValue, typeof(T));
@@ -137,10 +120,7 @@ public sealed class SettingChangedEventArgs : EventArgs
 {
     public SettingChangedEventArgs(ConfigEntryBase changedSetting)
     {
-        ChangedSetting = changedSetting;
     }
-
-    public ConfigEntryBase ChangedSetting { get; }
 }
 
 public abstract class ConfigEntryBase
@@ -172,11 +152,6 @@ public abstract class ConfigEntryBase
     }
 
     // Text that does not convert is logged and the value stays as it was.
-    public void SetSerializedValue(string value)
-    {
-        Load(value, true);
-    }
-
     internal void Load(string text, bool announce)
     {
         object value;
@@ -274,10 +249,6 @@ public class ConfigFile
     private readonly BepInPlugin owner;
     private bool reloading;
 
-    public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-    {
-    }
-
     public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
     {
         if (configPath == null)
@@ -308,13 +279,9 @@ public class ConfigFile
     // A copy, so entries may be bound while it is walked.
     public ICollection<ConfigDefinition> Keys => entries.Keys.ToList();
 
-    public int Count => entries.Count;
-
     public ConfigEntryBase this[ConfigDefinition key] => entries[key];
 
     public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
-
-    public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
     {
@@ -519,11 +486,6 @@ public static class TomlTypeConverter
         throw new NotSupportedException("Settings of type " + valueType + " are not supported.");
     }
 
-    public static T ConvertToValue<T>(string value)
-    {
-        return (T)ConvertToValue(value, typeof(T));
-    }
-
     public static object ConvertToValue(string value, Type valueType)
     {
         value ??= "";
@@ -691,10 +653,6 @@ public readonly struct KeyboardShortcut : IEquatable<KeyboardShortcut>
         }
         return hash;
     }
-
-    public static bool operator ==(KeyboardShortcut left, KeyboardShortcut right) => left.Equals(right);
-
-    public static bool operator !=(KeyboardShortcut left, KeyboardShortcut right) => !left.Equals(right);
 
     // Modifiers first, as a person would say it: "LeftAlt + Alpha1".
     public override string ToString()

@@ -18,12 +18,6 @@ public static class ConsoleManager
         ConsoleStream = stream ?? Console.Out;
     }
 
-    public static void DetachConsole()
-    {
-        ConsoleStream?.Flush();
-        ConsoleStream = null;
-    }
-
     // Writes the ANSI escape for the colour; does nothing while no console is open.
     public static void SetConsoleColor(ConsoleColor color)
     {

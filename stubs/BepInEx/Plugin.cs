@@ -34,21 +34,15 @@ public class BepInDependency : Attribute
     [Flags]
     public enum DependencyFlags
     {
-        HardDependency = 1,
         SoftDependency = 2,
     }
 
-    public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+    public BepInDependency(string DependencyGUID, DependencyFlags Flags)
     {
         this.DependencyGUID = DependencyGUID;
-        this.Flags = Flags;
     }
 
     public string DependencyGUID { get; }
-
-    public DependencyFlags Flags { get; }
-
-    public bool Hard => (Flags & DependencyFlags.SoftDependency) == 0;
 }
 
 // Where the loader keeps its files. The host sets the root; by default it lies under the temp folder.
@@ -68,8 +62,6 @@ public static class Paths
             return path;
         }
     }
-
-    public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
     public static void SetRoot(string dir)
     {
