@@ -7,18 +7,11 @@ namespace UnityEngine.Events;
 
 public delegate void UnityAction();
 
-public delegate void UnityAction<T0>(T0 arg0);
-
 [Serializable]
 public abstract class UnityEventBase
 {
     [NonSerialized]
     internal List<Delegate> m_Calls = new List<Delegate>();
-
-    public void RemoveAllListeners()
-    {
-        m_Calls.Clear();
-    }
 
     internal void Add(Delegate call)
     {
@@ -27,18 +20,12 @@ public abstract class UnityEventBase
             m_Calls.Add(call);
         }
     }
-
-    internal void Remove(Delegate call)
-    {
-        m_Calls.Remove(call);
-    }
 }
 
 [Serializable]
 public class UnityEvent : UnityEventBase
 {
     public void AddListener(UnityAction call) => Add(call);
-    public void RemoveListener(UnityAction call) => Remove(call);
 
     // Calls the listeners present when it starts, in the order they were added.
     public void Invoke()
@@ -46,21 +33,6 @@ public class UnityEvent : UnityEventBase
         foreach (var call in m_Calls.ToArray())
         {
             ((UnityAction)call)();
-        }
-    }
-}
-
-[Serializable]
-public class UnityEvent<T0> : UnityEventBase
-{
-    public void AddListener(UnityAction<T0> call) => Add(call);
-    public void RemoveListener(UnityAction<T0> call) => Remove(call);
-
-    public void Invoke(T0 arg0)
-    {
-        foreach (var call in m_Calls.ToArray())
-        {
-            ((UnityAction<T0>)call)(arg0);
         }
     }
 }

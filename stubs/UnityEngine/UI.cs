@@ -44,14 +44,10 @@ public class Image : MaskableGraphic
     {
         Simple,
         Sliced,
-        Tiled,
-        Filled,
     }
 
     private Sprite m_Sprite;
     private Type m_Type = Type.Simple;
-    private bool m_PreserveAspect;
-    private float m_FillAmount = 1f;
     private float m_PixelsPerUnitMultiplier = 1f;
 
     public Sprite sprite
@@ -66,18 +62,6 @@ public class Image : MaskableGraphic
         set { m_Type = value; }
     }
 
-    public bool preserveAspect
-    {
-        get { return m_PreserveAspect; }
-        set { m_PreserveAspect = value; }
-    }
-
-    public float fillAmount
-    {
-        get { return m_FillAmount; }
-        set { m_FillAmount = Mathf.Clamp01(value); }
-    }
-
     public float pixelsPerUnitMultiplier
     {
         get { return m_PixelsPerUnitMultiplier; }
@@ -88,51 +72,30 @@ public class Image : MaskableGraphic
 public class Text : MaskableGraphic
 {
     private string m_Text = "";
-    private int m_FontSize = 14;
 
     public virtual string text
     {
         get { return m_Text; }
         set { m_Text = value ?? ""; }
     }
-
-    public int fontSize
-    {
-        get { return m_FontSize; }
-        set { m_FontSize = value; }
-    }
 }
 
 // The tints a selectable shows in its states.
 public struct ColorBlock
 {
-    public Color normalColor { get; set; }
     public Color highlightedColor { get; set; }
     public Color pressedColor { get; set; }
-    public Color selectedColor { get; set; }
-    public Color disabledColor { get; set; }
-    public float colorMultiplier { get; set; }
-    public float fadeDuration { get; set; }
 
     public static ColorBlock defaultColorBlock => new ColorBlock
     {
-        normalColor = new Color(1f, 1f, 1f, 1f),
         highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
         pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
-        selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-        disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
-        colorMultiplier = 1f,
-        fadeDuration = 0.1f,
     };
 }
 
 // The sprites a selectable shows in its states.
 public struct SpriteState
 {
-    public Sprite highlightedSprite { get; set; }
-    public Sprite pressedSprite { get; set; }
-    public Sprite selectedSprite { get; set; }
-    public Sprite disabledSprite { get; set; }
 }
 
 public class Selectable : UIBehaviour
@@ -141,15 +104,12 @@ public class Selectable : UIBehaviour
     {
         None,
         ColorTint,
-        SpriteSwap,
-        Animation,
     }
 
     private Graphic m_TargetGraphic;
     private Transition m_Transition = Transition.ColorTint;
     private ColorBlock m_Colors = ColorBlock.defaultColorBlock;
     private SpriteState m_SpriteState;
-    private bool m_Interactable = true;
 
     public Graphic targetGraphic
     {
@@ -174,12 +134,6 @@ public class Selectable : UIBehaviour
         get { return m_SpriteState; }
         set { m_SpriteState = value; }
     }
-
-    public bool interactable
-    {
-        get { return m_Interactable; }
-        set { m_Interactable = value; }
-    }
 }
 
 public class Button : Selectable, IPointerClickHandler
@@ -195,18 +149,5 @@ public class Button : Selectable, IPointerClickHandler
     {
         get { return m_OnClick; }
         set { m_OnClick = value; }
-    }
-
-    // A left click on an active, interactable button runs onClick.
-    public virtual void OnPointerClick(PointerEventData eventData)
-    {
-        if (eventData != null && eventData.button != PointerEventData.InputButton.Left)
-        {
-            return;
-        }
-        if (IsActive() && interactable)
-        {
-            m_OnClick.Invoke();
-        }
     }
 }
