@@ -19,11 +19,9 @@ public class Character : MonoBehaviour
     public bool m_swimming;
     public bool m_inInterior;
     protected SEMan m_seman;
-    protected ZNetView m_nview;
 
     protected virtual void Awake()
     {
-        m_nview = GetComponent<ZNetView>();
         m_seman = new SEMan();
     }
 

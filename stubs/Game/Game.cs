@@ -215,7 +215,6 @@ public static class Game
     {
         var effect = ScriptableObject.CreateInstance<StatusEffect>();
         effect.name = name;
-        effect.m_name = "$se_" + name.ToLowerInvariant();
         return effect;
     }
 }

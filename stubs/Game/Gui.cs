@@ -16,24 +16,18 @@ public class UIGroupHandler : MonoBehaviour
 public class UITooltip : MonoBehaviour
 {
     public string m_topic = "";
-    public string m_text = "";
 
     public void Set(string topic, string text, RectTransform anchor = null, Vector2 fixedPosition = default)
     {
         m_topic = topic;
-        m_text = text;
     }
 }
 
 public class GuiBar : MonoBehaviour
 {
-    public float m_value = 1f;
-    public Color m_color = Color.white;
-    private Color m_originalColor = Color.white;
-
-    public void SetValue(float value) => m_value = value;
-    public void SetColor(Color color) => m_color = color;
-    public void ResetColor() => m_color = m_originalColor;
+    public void SetValue(float value) { }
+    public void SetColor(Color color) { }
+    public void ResetColor() { }
 }
 
 // Presses on a UI element, handed on to whoever set the callbacks.
@@ -42,7 +36,6 @@ public class UIInputHandler : MonoBehaviour, IPointerDownHandler, IPointerUpHand
     public Action<UIInputHandler> m_onLeftClick;
     public Action<UIInputHandler> m_onLeftDown;
     public Action<UIInputHandler> m_onLeftUp;
-    public Action<UIInputHandler> m_onRightClick;
     public Action<UIInputHandler> m_onRightDown;
     public Action<UIInputHandler> m_onPointerEnter;
 
@@ -51,19 +44,6 @@ public class UIInputHandler : MonoBehaviour, IPointerDownHandler, IPointerUpHand
         if (eventData.button == PointerEventData.InputButton.Right) m_onRightDown?.Invoke(this);
         else if (eventData.button == PointerEventData.InputButton.Left) m_onLeftDown?.Invoke(this);
     }
-
-    public void OnPointerUp(PointerEventData eventData)
-    {
-        if (eventData.button == PointerEventData.InputButton.Left) m_onLeftUp?.Invoke(this);
-    }
-
-    public void OnPointerClick(PointerEventData eventData)
-    {
-        if (eventData.button == PointerEventData.InputButton.Right) m_onRightClick?.Invoke(this);
-        else if (eventData.button == PointerEventData.InputButton.Left) m_onLeftClick?.Invoke(this);
-    }
-
-    public void OnPointerEnter(PointerEventData eventData) => m_onPointerEnter?.Invoke(this);
 }
 
 public class UIDragHandler : MonoBehaviour
@@ -98,9 +78,7 @@ public class InventoryGrid : MonoBehaviour
 {
     public enum Modifier
     {
-        Select,
-        Split,
-        Move
+        Select
     }
 
     public GameObject m_elementPrefab;

@@ -22,7 +22,6 @@ public class Inventory
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public void SetHeight(int height) { m_height = height; Changed(false, false); }

@@ -45,15 +45,12 @@ public class Skills
 {
     public enum SkillType
     {
-        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crossbows, Pickaxes, Unarmed, WoodCutting, ElementalMagic
+        None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Crossbows, Pickaxes
     }
 }
 
 public class StatusEffect : ScriptableObject
 {
-    public string m_name = "";
-    public float m_ttl;
-
     public int NameHash() => name.GetStableHashCode();
 }
 
@@ -73,7 +70,6 @@ public class SEMan
 
     public bool RemoveStatusEffect(int nameHash, bool quiet = false) => effects.RemoveAll(e => e.NameHash() == nameHash) > 0;
     public bool HaveStatusEffect(int nameHash) => effects.Exists(e => e.NameHash() == nameHash);
-    public List<StatusEffect> GetStatusEffects() => effects;
 }
 
 public class ItemDrop : MonoBehaviour

@@ -30,14 +30,12 @@ public class ZPackage
     }
 
     public void Write(int value) => writer.Write(value);
-    public void Write(long value) => writer.Write(value);
     public void Write(float value) => writer.Write(value);
     public void Write(bool value) => writer.Write(value);
     public void Write(string value) => writer.Write(value ?? "");
     public void Write(Vector2i value) { writer.Write(value.x); writer.Write(value.y); }
 
     public int ReadInt() => reader.ReadInt32();
-    public long ReadLong() => reader.ReadInt64();
     public float ReadSingle() => reader.ReadSingle();
     public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
@@ -50,7 +48,6 @@ public class ZPackage
     }
 
     public string GetBase64() => Convert.ToBase64String(GetArray());
-    public void SetPos(int pos) => stream.Position = pos;
 }
 
 public class ZDO

@@ -119,15 +119,13 @@ public class ZoneSystem : MonoBehaviour
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
     public bool GetGlobalKey(GlobalKeys key) => m_globalKeys.Contains(key);
-    public void SetGlobalKey(GlobalKeys key) => m_globalKeys.Add(key);
-    public void RemoveGlobalKey(GlobalKeys key) => m_globalKeys.Remove(key);
 }
 
 public class Heightmap : MonoBehaviour
 {
     public enum Biome
     {
-        None, Meadows, BlackForest, Swamp, Mountain, Plains, Ocean, Mistlands, AshLands, DeepNorth
+        None, Meadows, Mistlands = 7
     }
 }
 
@@ -175,12 +173,10 @@ public class Container : MonoBehaviour
 
 public class TombStone : MonoBehaviour
 {
-    public string m_ownerName = "";
     public long m_owner;
 
     public void Setup(string ownerName, long owner)
     {
-        m_ownerName = ownerName;
         m_owner = owner;
     }
 
@@ -270,20 +266,15 @@ public class Terminal
 
     public class ConsoleEventArgs
     {
-        public string[] Args;
         public Terminal Context;
     }
 
     public class ConsoleCommand
     {
-        public readonly string Command;
-        public readonly string Description;
         public readonly ConsoleEvent Action;
 
         public ConsoleCommand(string command, string description, ConsoleEvent action)
         {
-            Command = command;
-            Description = description;
             Action = action;
             commands[command.ToLowerInvariant()] = this;
         }
@@ -298,7 +289,7 @@ public class Terminal
     {
         var args = text.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (args.Length == 0 || !commands.TryGetValue(args[0].ToLowerInvariant(), out var command)) return false;
-        command.Action(new ConsoleEventArgs { Args = args, Context = this });
+        command.Action(new ConsoleEventArgs { Context = this });
         return true;
     }
 }

@@ -26,7 +26,6 @@ public static class HubMod
     internal sealed class Entry
     {
         internal string Name;
-        internal ManualLogSource Log;
         internal Action<HubTable> Report;
     }
 
@@ -35,7 +34,7 @@ public static class HubMod
     public static void Register(BaseUnityPlugin plugin, string name, ManualLogSource log, Action<HubTable> report)
     {
         Mods.RemoveAll(m => m.Name == name);
-        Mods.Add(new Entry { Name = name, Log = log, Report = report });
+        Mods.Add(new Entry { Name = name, Report = report });
     }
 }
 
