@@ -19,48 +19,11 @@ public struct Vector2 : IEquatable<Vector2>
 
     public static Vector2 zero => new Vector2(0f, 0f);
     public static Vector2 one => new Vector2(1f, 1f);
-    public static Vector2 up => new Vector2(0f, 1f);
-    public static Vector2 down => new Vector2(0f, -1f);
-    public static Vector2 left => new Vector2(-1f, 0f);
-    public static Vector2 right => new Vector2(1f, 0f);
 
-    public float sqrMagnitude => x * x + y * y;
-    public float magnitude => (float)Math.Sqrt(x * x + y * y);
-
-    public Vector2 normalized
-    {
-        get
-        {
-            float length = magnitude;
-            return length > 1e-5f ? this / length : zero;
-        }
-    }
-
-    public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-    public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
     public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
-    public static Vector2 Min(Vector2 a, Vector2 b) => new Vector2(Math.Min(a.x, b.x), Math.Min(a.y, b.y));
-    public static Vector2 Max(Vector2 a, Vector2 b) => new Vector2(Math.Max(a.x, b.x), Math.Max(a.y, b.y));
-
-    public static Vector2 Lerp(Vector2 a, Vector2 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Vector2(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t);
-    }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-
-    // Equal when closer than 1e-5, as the engine does.
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
 
     public bool Equals(Vector2 other) => x.Equals(other.x) && y.Equals(other.y);
     public override bool Equals(object other) => other is Vector2 v && Equals(v);
@@ -81,23 +44,13 @@ public struct Vector3 : IEquatable<Vector3>
         this.z = z;
     }
 
-    public Vector3(float x, float y)
-    {
-        this.x = x;
-        this.y = y;
-        z = 0f;
-    }
-
     public static Vector3 zero => new Vector3(0f, 0f, 0f);
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
     public static Vector3 down => new Vector3(0f, -1f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
-    public static Vector3 back => new Vector3(0f, 0f, -1f);
 
-    public float sqrMagnitude => x * x + y * y + z * z;
     public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
 
     public Vector3 normalized
@@ -109,19 +62,6 @@ public struct Vector3 : IEquatable<Vector3>
         }
     }
 
-    public void Normalize()
-    {
-        this = normalized;
-    }
-
-    public void Scale(Vector3 scale)
-    {
-        x *= scale.x;
-        y *= scale.y;
-        z *= scale.z;
-    }
-
-    public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
     public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
 
     public static Vector3 Cross(Vector3 a, Vector3 b)
@@ -133,22 +73,11 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Min(Vector3 a, Vector3 b) => new Vector3(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
     public static Vector3 Max(Vector3 a, Vector3 b) => new Vector3(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
 
-    public static Vector3 Lerp(Vector3 a, Vector3 b, float t)
-    {
-        t = Mathf.Clamp01(t);
-        return new Vector3(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t);
-    }
-
     public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator *(float d, Vector3 a) => new Vector3(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
-
-    // Equal when closer than 1e-5, as the engine does.
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
     public bool Equals(Vector3 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z);
     public override bool Equals(object other) => other is Vector3 v && Equals(v);
@@ -170,15 +99,6 @@ public struct Vector4 : IEquatable<Vector4>
         this.z = z;
         this.w = w;
     }
-
-    public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
-    public static Vector4 one => new Vector4(1f, 1f, 1f, 1f);
-
-    public float sqrMagnitude => x * x + y * y + z * z + w * w;
-
-    public static Vector4 operator -(Vector4 a, Vector4 b) => new Vector4(a.x - b.x, a.y - b.y, a.z - b.z, a.w - b.w);
-    public static bool operator ==(Vector4 a, Vector4 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector4 a, Vector4 b) => !(a == b);
 
     public bool Equals(Vector4 other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
     public override bool Equals(object other) => other is Vector4 v && Equals(v);
@@ -232,8 +152,6 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
     }
-
-    public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
     // Angles in degrees, each in 0..360.
     public Vector3 eulerAngles
@@ -298,9 +216,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return v + q.w * t + Vector3.Cross(u, t);
     }
 
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
-
     public bool Equals(Quaternion other) => x.Equals(other.x) && y.Equals(other.y) && z.Equals(other.z) && w.Equals(other.w);
     public override bool Equals(object other) => other is Quaternion q && Equals(q);
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1);
@@ -333,13 +248,7 @@ public struct Color : IEquatable<Color>
     public static Color white => new Color(1f, 1f, 1f, 1f);
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color yellow => new Color(1f, 0.92156863f, 0.015686275f, 1f);
-    public static Color cyan => new Color(0f, 1f, 1f, 1f);
-    public static Color magenta => new Color(1f, 0f, 1f, 1f);
     public static Color grey => new Color(0.5f, 0.5f, 0.5f, 1f);
-    public static Color gray => grey;
     public static Color clear => new Color(0f, 0f, 0f, 0f);
 
     public static Color Lerp(Color a, Color b, float t)
@@ -347,13 +256,6 @@ public struct Color : IEquatable<Color>
         t = Mathf.Clamp01(t);
         return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
-
-    public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-    public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-    public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
-    public static Color operator *(Color a, float d) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator *(float d, Color a) => new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-    public static Color operator /(Color a, float d) => new Color(a.r / d, a.g / d, a.b / d, a.a / d);
 
     // Equal when closer than 1e-5 in all four channels together.
     public static bool operator ==(Color a, Color b)
@@ -417,27 +319,12 @@ public struct Rect : IEquatable<Rect>
         this.height = height;
     }
 
-    public Rect(Vector2 position, Vector2 size) : this(position.x, position.y, size.x, size.y)
-    {
-    }
-
     public static Rect zero => new Rect(0f, 0f, 0f, 0f);
 
     public float xMin => x;
     public float yMin => y;
     public float xMax => x + width;
     public float yMax => y + height;
-    public Vector2 position => new Vector2(x, y);
-    public Vector2 size => new Vector2(width, height);
-    public Vector2 min => new Vector2(xMin, yMin);
-    public Vector2 max => new Vector2(xMax, yMax);
-    public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
-
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
-    public bool Contains(Vector3 point) => Contains(new Vector2(point.x, point.y));
-
-    public static bool operator ==(Rect a, Rect b) => a.Equals(b);
-    public static bool operator !=(Rect a, Rect b) => !a.Equals(b);
 
     public bool Equals(Rect other) => x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
     public override bool Equals(object other) => other is Rect r && Equals(r);
@@ -455,12 +342,6 @@ public struct Bounds : IEquatable<Bounds>
     private Vector3 m_Center;
     private Vector3 m_Extents;
 
-    public Bounds(Vector3 center, Vector3 size)
-    {
-        m_Center = center;
-        m_Extents = size * 0.5f;
-    }
-
     public Vector3 center
     {
         get { return m_Center; }
@@ -473,24 +354,10 @@ public struct Bounds : IEquatable<Bounds>
         set { m_Extents = value * 0.5f; }
     }
 
-    public Vector3 extents
-    {
-        get { return m_Extents; }
-        set { m_Extents = value; }
-    }
-
-    public Vector3 min => m_Center - m_Extents;
-    public Vector3 max => m_Center + m_Extents;
-
     public void SetMinMax(Vector3 min, Vector3 max)
     {
         m_Extents = (max - min) * 0.5f;
         m_Center = min + m_Extents;
-    }
-
-    public void Encapsulate(Vector3 point)
-    {
-        SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
     }
 
     public bool Equals(Bounds other) => m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents);
@@ -501,62 +368,19 @@ public struct Bounds : IEquatable<Bounds>
 
 public static class Mathf
 {
-    public const float PI = (float)Math.PI;
     public const float Deg2Rad = (float)(Math.PI / 180.0);
     public const float Rad2Deg = (float)(180.0 / Math.PI);
-    public const float Infinity = float.PositiveInfinity;
-    public const float NegativeInfinity = float.NegativeInfinity;
-    public static readonly float Epsilon = float.Epsilon;
 
     public static float Abs(float f) => Math.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
-
-    public static float Min(params float[] values)
-    {
-        if (values.Length == 0)
-        {
-            return 0f;
-        }
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++)
-        {
-            m = Min(m, values[i]);
-        }
-        return m;
-    }
-
-    public static float Max(params float[] values)
-    {
-        if (values.Length == 0)
-        {
-            return 0f;
-        }
-        float m = values[0];
-        for (int i = 1; i < values.Length; i++)
-        {
-            m = Max(m, values[i]);
-        }
-        return m;
-    }
 
     public static float Sqrt(float f) => (float)Math.Sqrt(f);
-    public static float Pow(float f, float p) => (float)Math.Pow(f, p);
     public static float Sin(float f) => (float)Math.Sin(f);
     public static float Cos(float f) => (float)Math.Cos(f);
-    public static float Tan(float f) => (float)Math.Tan(f);
-    public static float Asin(float f) => (float)Math.Asin(f);
-    public static float Acos(float f) => (float)Math.Acos(f);
-    public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 
     public static float Floor(float f) => (float)Math.Floor(f);
-    public static float Ceil(float f) => (float)Math.Ceiling(f);
-    public static float Round(float f) => (float)Math.Round(f);
     public static int FloorToInt(float f) => (int)Math.Floor(f);
-    public static int CeilToInt(float f) => (int)Math.Ceiling(f);
     public static int RoundToInt(float f) => (int)Math.Round(f);
 
     // 1 for zero and above, -1 below.
@@ -566,14 +390,7 @@ public static class Mathf
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
     public static float Clamp01(float value) => value < 0f ? 0f : value > 1f ? 1f : value;
 
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
-
-    public static bool Approximately(float a, float b)
-    {
-        return Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
-    }
 }
 
 // Number formatting that does not depend on the machine's culture.

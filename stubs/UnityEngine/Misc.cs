@@ -1,5 +1,5 @@
 // Stand-in for part of the Unity engine: Time, the frame loop (EngineLoop, this stand-in's own),
-// PlayerPrefs, Resources, Debug, Random, KeyCode, HideFlags. Written for this project's tests
+// PlayerPrefs, Resources, Debug, KeyCode, HideFlags. Written for this project's tests
 // and example.
 using System;
 using System.Collections.Generic;
@@ -17,8 +17,6 @@ public static class Time
     public static float unscaledTime => (float)unscaledNow;
     public static float realtimeSinceStartup => (float)realNow;
     public static float deltaTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
-    public static float fixedDeltaTime { get; private set; } = 0.02f;
     public static int frameCount { get; private set; }
     public static float timeScale { get; set; } = 1f;
 
@@ -28,9 +26,7 @@ public static class Time
     {
         double step = Exact(seconds);
         frameCount++;
-        unscaledDeltaTime = seconds;
         deltaTime = seconds * timeScale;
-        fixedDeltaTime = seconds;
         now += step * Exact(timeScale);
         unscaledNow += step;
         realNow += step;
@@ -52,9 +48,6 @@ public static class EngineLoop
 
     // Seconds per frame.
     public static float DeltaTime { get; set; } = 0.02f;
-
-    // What SceneManager.GetActiveScene() names.
-    public static string SceneName { get; set; } = "main";
 
     public static void Frame()
     {
@@ -126,36 +119,8 @@ public static class PlayerPrefs
     private static readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
     public static int GetInt(string key, int defaultValue = 0) => Get(key, defaultValue);
-    public static float GetFloat(string key, float defaultValue = 0f) => Get(key, defaultValue);
-    public static string GetString(string key, string defaultValue = "") => Get(key, defaultValue);
 
     public static void SetInt(string key, int value) => Set(key, value);
-    public static void SetFloat(string key, float value) => Set(key, value);
-    public static void SetString(string key, string value) => Set(key, value);
-
-    public static bool HasKey(string key)
-    {
-        lock (values)
-        {
-            return values.ContainsKey(key);
-        }
-    }
-
-    public static void DeleteKey(string key)
-    {
-        lock (values)
-        {
-            values.Remove(key);
-        }
-    }
-
-    public static void DeleteAll()
-    {
-        lock (values)
-        {
-            values.Clear();
-        }
-    }
 
     public static void Save()
     {
@@ -183,14 +148,11 @@ public static class Resources
 {
     // Every live object of the type, active or not, assets included.
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Registry.All<T>().ToArray();
-
-    public static Object[] FindObjectsOfTypeAll(Type type) => Registry.All(type).ToArray();
 }
 
 // Messages go to standard error.
 public static class Debug
 {
-    public static void Log(object message) => Write("", message);
     public static void LogWarning(object message) => Write("Warning: ", message);
     public static void LogError(object message) => Write("Error: ", message);
 
@@ -205,55 +167,8 @@ public static class Debug
     }
 }
 
-public static class Random
-{
-    private static System.Random source = new System.Random();
-
-    public static void InitState(int seed)
-    {
-        lock (typeof(Random))
-        {
-            source = new System.Random(seed);
-        }
-    }
-
-    public static float value
-    {
-        get
-        {
-            lock (typeof(Random))
-            {
-                return (float)source.NextDouble();
-            }
-        }
-    }
-
-    // Both ends may come out.
-    public static float Range(float minInclusive, float maxInclusive)
-    {
-        return minInclusive + (maxInclusive - minInclusive) * value;
-    }
-
-    // The upper end is left out.
-    public static int Range(int minInclusive, int maxExclusive)
-    {
-        if (maxExclusive <= minInclusive)
-        {
-            return minInclusive;
-        }
-        lock (typeof(Random))
-        {
-            return source.Next(minInclusive, maxExclusive);
-        }
-    }
-}
-
 public class UnityException : Exception
 {
-    public UnityException()
-    {
-    }
-
     public UnityException(string message) : base(message)
     {
     }
@@ -264,7 +179,6 @@ public enum HideFlags
 {
     None = 0,
     HideInHierarchy = 1,
-    HideInInspector = 2,
     DontSaveInEditor = 4,
     NotEditable = 8,
     DontSaveInBuild = 16,

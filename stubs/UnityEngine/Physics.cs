@@ -6,8 +6,6 @@ public enum ForceMode
 {
     Force,
     Acceleration,
-    Impulse,
-    VelocityChange,
 }
 
 public class Collider : Component
@@ -19,8 +17,6 @@ public class Collider : Component
         get { return m_Enabled; }
         set { m_Enabled = value; }
     }
-
-    public bool isTrigger { get; set; }
 }
 
 public class BoxCollider : Collider
@@ -33,8 +29,6 @@ public class Rigidbody : Component
 {
     public bool isKinematic { get; set; }
     public bool useGravity { get; set; } = true;
-    public float mass { get; set; } = 1f;
-    public Vector3 velocity { get; set; }
 
     // The last AddForce call, for tests to read.
     public Vector3 LastForce { get; private set; }

@@ -9,23 +9,6 @@ namespace TMPro;
 public enum TextAlignmentOptions
 {
     TopLeft,
-    Top,
-    TopRight,
-    TopJustified,
-    Left,
-    Center,
-    Right,
-    Justified,
-    BottomLeft,
-    Bottom,
-    BottomRight,
-    BottomJustified,
-    BaselineLeft,
-    Baseline,
-    BaselineRight,
-    MidlineLeft,
-    Midline,
-    MidlineRight,
 }
 
 public enum TextWrappingModes
@@ -33,18 +16,11 @@ public enum TextWrappingModes
     NoWrap,
     Normal,
     PreserveWhitespace,
-    PreserveWhitespaceNoWrap,
 }
 
 public enum TextOverflowModes
 {
     Overflow,
-    Ellipsis,
-    Masking,
-    Truncate,
-    ScrollRect,
-    Page,
-    Linked,
 }
 
 public class TMP_FontAsset : ScriptableObject
@@ -111,9 +87,6 @@ public class TMP_Text : MaskableGraphic
     }
 
     public float preferredWidth => GetPreferredValues(m_text).x;
-    public float preferredHeight => GetPreferredValues(m_text).y;
-
-    public Vector2 GetPreferredValues() => GetPreferredValues(m_text);
 
     // Width: half the font size per character of the longest line; height: the font size per line.
     public Vector2 GetPreferredValues(string text)
