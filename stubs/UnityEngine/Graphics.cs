@@ -9,34 +9,22 @@ namespace UnityEngine;
 
 public enum TextureFormat
 {
-    Alpha8 = 1,
-    RGB24 = 3,
     RGBA32 = 4,
-    ARGB32 = 5,
-    DXT1 = 10,
-    DXT5 = 12,
 }
 
 public enum TextureWrapMode
 {
-    Repeat,
-    Clamp,
-    Mirror,
-    MirrorOnce,
+    Clamp = 1,
 }
 
 public enum FilterMode
 {
-    Point,
-    Bilinear,
-    Trilinear,
+    Bilinear = 1,
 }
 
 public enum RenderTextureFormat
 {
     ARGB32,
-    Depth,
-    ARGBHalf,
     Default = 7,
 }
 
@@ -48,17 +36,13 @@ public enum SpriteMeshType
 
 public enum LightType
 {
-    Spot,
-    Directional,
-    Point,
-    Area,
+    Point = 2,
 }
 
 public enum LightShadows
 {
     None,
-    Hard,
-    Soft,
+    Soft = 2,
 }
 
 // Pixels are Color32 values, row by row from the bottom.
@@ -96,17 +80,10 @@ public class Texture : Object
 
 public class Texture2D : Texture
 {
-    public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
-    {
-    }
-
     public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
     {
-        format = textureFormat;
         Allocate(width, height);
     }
-
-    public TextureFormat format { get; private set; }
 
     public void SetPixel(int x, int y, Color color)
     {
@@ -156,21 +133,6 @@ public class Texture2D : Texture
     {
     }
 
-    public bool Reinitialize(int width, int height)
-    {
-        Allocate(width, height);
-        return true;
-    }
-
-    public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-    {
-        this.format = format;
-        Allocate(width, height);
-        return true;
-    }
-
-    public bool Resize(int width, int height) => Reinitialize(width, height);
-
     // Copies a block of RenderTexture.active's pixels to (destX, destY) here.
     public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps = true)
     {
@@ -200,19 +162,10 @@ public class Texture2D : Texture
 
 public class RenderTexture : Texture
 {
-    public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default)
-    {
-    }
-
     public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
     {
-        this.depth = depth;
-        this.format = format;
         Allocate(width, height);
     }
-
-    public int depth { get; }
-    public RenderTextureFormat format { get; }
 
     public static RenderTexture active { get; set; }
 
@@ -368,11 +321,6 @@ public sealed class Sprite : Object
     public Rect rect { get; private set; }
     public Rect textureRect => rect;
 
-    // In pixels from the rect's lower left corner.
-    public Vector2 pivot { get; private set; }
-    public Vector4 border { get; private set; }
-    public float pixelsPerUnit { get; private set; }
-
     // pivot is given as a fraction of the rect.
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0, SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default)
     {
@@ -385,9 +333,6 @@ public sealed class Sprite : Object
         {
             texture = texture,
             rect = rect,
-            pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-            border = border,
-            pixelsPerUnit = pixelsPerUnit,
         };
     }
 }
@@ -401,7 +346,6 @@ public sealed class Mesh : Object
 
     public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
     public Bounds bounds { get; set; }
-    public int vertexCount => m_Vertices.Length;
 
     public Vector3[] vertices
     {
@@ -563,7 +507,6 @@ public class Material : Object
     public bool HasProperty(string name) => shader != null && shader.m_Properties.Contains(name);
 
     public void SetFloat(string name, float value) => floats[name] = value;
-    public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
     public void SetColor(string name, Color value) => colors[name] = value;
     public Color GetColor(string name) => colors.TryGetValue(name, out var v) ? v : default;
     public void SetTexture(string name, Texture value) => textures[name] = value;
@@ -571,7 +514,6 @@ public class Material : Object
 
     public void EnableKeyword(string keyword) => keywords.Add(keyword);
     public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-    public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
 
     internal override Object CloneObject()
     {
@@ -583,18 +525,7 @@ public class Material : Object
 
 public class Renderer : Component
 {
-    private bool m_Enabled = true;
     private Material[] m_Materials = new Material[0];
-
-    // The copy that material made for this renderer.
-    [NonSerialized]
-    private Material m_Instance;
-
-    public bool enabled
-    {
-        get { return m_Enabled; }
-        set { m_Enabled = value; }
-    }
 
     public Material sharedMaterial
     {
@@ -609,31 +540,6 @@ public class Renderer : Component
             m_Materials = list;
         }
     }
-
-    public Material[] sharedMaterials
-    {
-        get { return (Material[])m_Materials.Clone(); }
-        set { m_Materials = value != null ? (Material[])value.Clone() : new Material[0]; }
-    }
-
-    // The renderer's own copy of its first material, made on first use.
-    public Material material
-    {
-        get
-        {
-            var shared = sharedMaterial;
-            if (shared != null && !ReferenceEquals(shared, m_Instance))
-            {
-                m_Instance = new Material(shared) { name = shared.name + " (Instance)" };
-                sharedMaterial = m_Instance;
-            }
-            return sharedMaterial;
-        }
-        set
-        {
-            sharedMaterial = value;
-        }
-    }
 }
 
 public class MeshRenderer : Renderer
@@ -643,28 +549,11 @@ public class MeshRenderer : Renderer
 public class SkinnedMeshRenderer : Renderer
 {
     public Transform[] bones { get; set; } = new Transform[0];
-    public Mesh sharedMesh { get; set; }
 }
 
 public sealed class MeshFilter : Component
 {
     public Mesh sharedMesh { get; set; }
-
-    public Mesh mesh
-    {
-        get
-        {
-            if (sharedMesh == null)
-            {
-                sharedMesh = new Mesh();
-            }
-            return sharedMesh;
-        }
-        set
-        {
-            sharedMesh = value;
-        }
-    }
 }
 
 public class LODGroup : Component
