@@ -33,8 +33,6 @@ public class Object
 
     public HideFlags hideFlags { get; set; }
 
-    public int GetInstanceID() => m_InstanceID;
-
     internal virtual string GetName() => m_Name;
 
     internal virtual void SetName(string value)
@@ -57,18 +55,11 @@ public class Object
 
     public static bool operator !=(Object a, Object b) => !(a == b);
 
-    public static implicit operator bool(Object exists) => !IsNull(exists);
-
     public override bool Equals(object other) => ReferenceEquals(this, other);
     public override int GetHashCode() => m_InstanceID;
     public override string ToString() => m_Destroyed ? "null" : name + " (" + GetType().FullName + ")";
 
     // Copies of objects; see Cloner for what is copied.
-    public static T Instantiate<T>(T original) where T : Object
-    {
-        return (T)Cloner.Instantiate(original, null, false, false, default, default);
-    }
-
     public static T Instantiate<T>(T original, Transform parent) where T : Object
     {
         return (T)Cloner.Instantiate(original, parent, false, false, default, default);
@@ -84,11 +75,6 @@ public class Object
         return (T)Cloner.Instantiate(original, null, false, true, position, rotation);
     }
 
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-    {
-        return (T)Cloner.Instantiate(original, parent, false, true, position, rotation);
-    }
-
     // Both destroy at once in this stand-in.
     public static void Destroy(Object obj)
     {
@@ -100,38 +86,8 @@ public class Object
 
     public static void DestroyImmediate(Object obj) => Destroy(obj);
 
-    public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => Destroy(obj);
-
     public static void DontDestroyOnLoad(Object target)
     {
-    }
-
-    // The first live object of that type; components and game objects count only when active.
-    public static T FindObjectOfType<T>() where T : Object => FindObjectOfType<T>(false);
-
-    public static T FindObjectOfType<T>(bool includeInactive) where T : Object
-    {
-        foreach (var o in Registry.All<T>())
-        {
-            if (includeInactive || IsInActiveScene(o))
-            {
-                return o;
-            }
-        }
-        return null;
-    }
-
-    private static bool IsInActiveScene(Object o)
-    {
-        if (o is Component c)
-        {
-            return c.m_GameObject != null && c.m_GameObject.activeInHierarchy;
-        }
-        if (o is GameObject g)
-        {
-            return g.activeInHierarchy;
-        }
-        return true;
     }
 
     internal virtual void DestroyNow()
@@ -157,10 +113,6 @@ public sealed class GameObject : Object
     internal readonly List<Component> m_Components = new List<Component>();
     internal Transform m_Transform;
     internal bool m_ActiveSelf = true;
-
-    public GameObject() : this("New Game Object")
-    {
-    }
 
     public GameObject(string name)
     {
@@ -202,7 +154,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => m_Transform;
-    public GameObject gameObject => this;
     public int layer { get; set; }
     public bool activeSelf => m_ActiveSelf;
 
@@ -321,18 +272,6 @@ public sealed class GameObject : Object
         return default;
     }
 
-    public Component GetComponent(Type type)
-    {
-        foreach (var c in m_Components)
-        {
-            if (type.IsInstanceOfType(c))
-            {
-                return c;
-            }
-        }
-        return null;
-    }
-
     public T[] GetComponents<T>()
     {
         var found = new List<T>();
@@ -386,25 +325,6 @@ public sealed class GameObject : Object
             }
         }
         return false;
-    }
-
-    // This object first, then its ancestors.
-    public T GetComponentInParent<T>(bool includeInactive = false)
-    {
-        for (var t = m_Transform; t != null; t = t.m_Parent)
-        {
-            var go = t.m_GameObject;
-            if (!includeInactive && !go.activeInHierarchy)
-            {
-                continue;
-            }
-            var found = go.GetComponent<T>();
-            if (found != null)
-            {
-                return found;
-            }
-        }
-        return default;
     }
 
     // OnDisable and OnDestroy on its scripts, then its children, then the object leaves its parent.
@@ -475,11 +395,8 @@ public class Component : Object
     }
 
     public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-    public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
     public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentInParent<T>(includeInactive);
 
     internal override void DestroyNow()
     {
