@@ -25,19 +25,6 @@ public class Transform : Component, IEnumerable
         set { SetParent(value, true); }
     }
 
-    public Transform root
-    {
-        get
-        {
-            var t = this;
-            while (t.m_Parent != null)
-            {
-                t = t.m_Parent;
-            }
-            return t;
-        }
-    }
-
     public int childCount => m_Children.Count;
 
     public Transform GetChild(int index)
@@ -103,18 +90,7 @@ public class Transform : Component, IEnumerable
         }
     }
 
-    public void SetAsFirstSibling()
-    {
-        if (m_Parent != null)
-        {
-            m_Parent.m_Children.Remove(this);
-            m_Parent.m_Children.Insert(0, this);
-        }
-    }
-
     public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
-
-    public void SetParent(Transform parent) => SetParent(parent, true);
 
     // With worldPositionStays the world pose is kept, else the local one.
     public void SetParent(Transform parent, bool worldPositionStays)
@@ -186,12 +162,6 @@ public class Transform : Component, IEnumerable
         set { m_LocalScale = value; }
     }
 
-    public Vector3 localEulerAngles
-    {
-        get { return m_LocalRotation.eulerAngles; }
-        set { m_LocalRotation = Quaternion.Euler(value); }
-    }
-
     public Vector3 position
     {
         get { return m_Parent == null ? localPosition : m_Parent.TransformPoint(localPosition); }
@@ -202,12 +172,6 @@ public class Transform : Component, IEnumerable
     {
         get { return m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation; }
         set { m_LocalRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value; }
-    }
-
-    public Vector3 eulerAngles
-    {
-        get { return rotation.eulerAngles; }
-        set { rotation = Quaternion.Euler(value); }
     }
 
     // The product of the scales up the chain (no shear from rotations).
@@ -226,7 +190,6 @@ public class Transform : Component, IEnumerable
 
     public Vector3 forward => rotation * Vector3.forward;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
 
     public Vector3 TransformPoint(Vector3 point)
     {
@@ -240,10 +203,6 @@ public class Transform : Component, IEnumerable
         Vector3 local = Quaternion.Inverse(m_LocalRotation) * (inParent - localPosition);
         return new Vector3(Divide(local.x, m_LocalScale.x), Divide(local.y, m_LocalScale.y), Divide(local.z, m_LocalScale.z));
     }
-
-    public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
-    public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
     // Local pose of another transform, for copies.
     internal virtual void CopyLocal(Transform source)
