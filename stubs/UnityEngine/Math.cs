@@ -153,52 +153,6 @@ public struct Quaternion : IEquatable<Quaternion>
         return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
     }
 
-    // Angles in degrees, each in 0..360.
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            // Rows of the rotation matrix that the angles are read from.
-            float m02 = 2f * (x * z + w * y);
-            float m10 = 2f * (x * y + w * z);
-            float m11 = 1f - 2f * (x * x + z * z);
-            float m12 = 2f * (y * z - w * x);
-            float m22 = 1f - 2f * (x * x + y * y);
-            float m00 = 1f - 2f * (y * y + z * z);
-            float m20 = 2f * (x * z - w * y);
-            float sx = Mathf.Clamp(-m12, -1f, 1f);
-            float ax = (float)Math.Asin(sx);
-            float ay;
-            float az;
-            if (Math.Abs(sx) < 0.99999f)
-            {
-                ay = (float)Math.Atan2(m02, m22);
-                az = (float)Math.Atan2(m10, m11);
-            }
-            else
-            {
-                // Gimbal lock: the Z turn is folded into Y.
-                ay = (float)Math.Atan2(-m20, m00);
-                az = 0f;
-            }
-            return new Vector3(Wrap(ax * Mathf.Rad2Deg), Wrap(ay * Mathf.Rad2Deg), Wrap(az * Mathf.Rad2Deg));
-        }
-        set
-        {
-            this = Euler(value);
-        }
-    }
-
-    private static float Wrap(float degrees)
-    {
-        degrees %= 360f;
-        if (degrees < 0f)
-        {
-            degrees += 360f;
-        }
-        return degrees >= 359.9995f ? 0f : degrees;
-    }
-
     public static Quaternion operator *(Quaternion a, Quaternion b)
     {
         return new Quaternion(
@@ -369,7 +323,6 @@ public struct Bounds : IEquatable<Bounds>
 public static class Mathf
 {
     public const float Deg2Rad = (float)(Math.PI / 180.0);
-    public const float Rad2Deg = (float)(180.0 / Math.PI);
 
     public static float Abs(float f) => Math.Abs(f);
     public static float Min(float a, float b) => a < b ? a : b;

@@ -535,22 +535,6 @@ internal static class Registry
         return found;
     }
 
-    internal static List<Object> All(Type type)
-    {
-        var found = new List<Object>();
-        lock (gate)
-        {
-            foreach (var o in all.Values)
-            {
-                if (type.IsInstanceOfType(o))
-                {
-                    found.Add(o);
-                }
-            }
-        }
-        return found;
-    }
-
     internal static List<MonoBehaviour> Behaviours()
     {
         lock (gate)
