@@ -456,10 +456,8 @@ public sealed class Shader : Object
 
 public class Material : Object
 {
-    private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
     private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
     private readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-    private readonly HashSet<string> keywords = new HashSet<string>();
 
     public Material(Shader shader)
     {
@@ -470,15 +468,11 @@ public class Material : Object
         }
     }
 
-    // A copy of the shader, name, values and keywords.
+    // A copy of the shader, name and values.
     public Material(Material source)
     {
         shader = source.shader;
         name = source.name;
-        foreach (var pair in source.floats)
-        {
-            floats[pair.Key] = pair.Value;
-        }
         foreach (var pair in source.colors)
         {
             colors[pair.Key] = pair.Value;
@@ -487,7 +481,6 @@ public class Material : Object
         {
             textures[pair.Key] = pair.Value;
         }
-        keywords.UnionWith(source.keywords);
     }
 
     public Shader shader { get; set; }
@@ -506,14 +499,14 @@ public class Material : Object
 
     public bool HasProperty(string name) => shader != null && shader.m_Properties.Contains(name);
 
-    public void SetFloat(string name, float value) => floats[name] = value;
+    public void SetFloat(string name, float value) { }
     public void SetColor(string name, Color value) => colors[name] = value;
     public Color GetColor(string name) => colors.TryGetValue(name, out var v) ? v : default;
     public void SetTexture(string name, Texture value) => textures[name] = value;
     public Texture GetTexture(string name) => textures.TryGetValue(name, out var v) ? v : null;
 
-    public void EnableKeyword(string keyword) => keywords.Add(keyword);
-    public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+    public void EnableKeyword(string keyword) { }
+    public void DisableKeyword(string keyword) { }
 
     internal override Object CloneObject()
     {
