@@ -34,7 +34,7 @@ namespace AdvancedEquipment
         private static readonly int[] shown = new int[6];
         private static readonly RectTransform[] cells = new RectTransform[6];
         /// <summary>
-        /// NaN until the first placement, so the first Place always moves the cells.
+        /// NaN until the first placement after a Build, so the first Place always moves the cells.
         /// </summary>
         private static float lastLeft = float.NaN;
         private static ConfigEntry<bool> enabled;
@@ -128,6 +128,7 @@ namespace AdvancedEquipment
             root = new GameObject("AE_QuickBar", typeof(RectTransform));
             root.transform.SetParent(bar, false);
             RectTransform rb = (RectTransform)root.transform;
+            lastLeft = float.NaN;
             rb.anchorMin = Vector2.zero;
             rb.anchorMax = Vector2.one;
             // The root stretches over the whole health panel.

@@ -34,7 +34,7 @@ internal static class QuickBar
     private static readonly RectTransform[] cells = new RectTransform[6];
     private static GameObject? root;
     /// <summary>
-    /// Stays NaN until Place first runs, so the first placement is always applied.
+    /// Stays NaN until Place first runs after a Build, so the first placement is always applied.
     /// </summary>
     private static float lastLeft = float.NaN;
 
@@ -125,6 +125,7 @@ internal static class QuickBar
         // panel's bottom-left corner.
         root.transform.SetParent(healthPanel, false);
         var rootRect = (RectTransform)root.transform;
+        lastLeft = float.NaN;
         rootRect.anchorMin = Vector2.zero;
         rootRect.anchorMax = Vector2.one;
         rootRect.offsetMin = rootRect.offsetMax = Vector2.zero;

@@ -88,6 +88,11 @@ public class QuickBarTests
             Hud.instance.SetGuardianPower("The Elder's power", "Ready");
             EngineLoop.Frame();
             Assert.Equal(228f + 8f + 22.5f, X(0), 3);
+            // A new HUD (a world loaded again) showing the same power: the rebuilt cells move too.
+            Object.DestroyImmediate(Hud.instance.gameObject);
+            new GameObject("Hud", typeof(RectTransform)).AddComponent<Hud>().SetGuardianPower("The Elder's power", "Ready");
+            EngineLoop.Frame();
+            Assert.Equal(228f + 8f + 22.5f, X(0), 3);
             Setting("Quick bar gap").BoxedValue = 20f;
             EngineLoop.Frame();
             Assert.Equal(228f + 20f + 22.5f, X(0), 3);
