@@ -92,10 +92,11 @@ internal static class Assets
 
     internal static Texture2D LoadTexture(string resource)
     {
+        var bytes = Bytes(resource);
         // The 2x2 size is a placeholder that LoadImage replaces with the image size. Clamp keeps
         // UV edges from sampling the opposite border.
         var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-        if (!ImageConversion.LoadImage(texture, Bytes(resource))) { throw new InvalidDataException(resource); }
+        if (!ImageConversion.LoadImage(texture, bytes)) { throw new InvalidDataException(resource); }
         texture.name = "AE " + resource;
         texture.wrapMode = TextureWrapMode.Clamp;
         Owned.Add(texture);
@@ -104,8 +105,9 @@ internal static class Assets
 
     internal static Sprite LoadIcon(string resource)
     {
+        var bytes = Bytes(resource);
         var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-        if (!ImageConversion.LoadImage(texture, Bytes(resource))) { throw new InvalidDataException(resource); }
+        if (!ImageConversion.LoadImage(texture, bytes)) { throw new InvalidDataException(resource); }
         texture.name = "AE " + resource;
         Owned.Add(texture);
         // The sprite covers the whole texture and is pivoted at its centre.
@@ -199,8 +201,9 @@ internal static class Assets
         var material = source != null ? new Material(source) : new Material(Shader.Find("Standard") ?? Shader.Find("Diffuse"));
         material.name = "AE " + colour;
         Owned.Add(material);
+        var bytes = Bytes(colour);
         var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-        if (!ImageConversion.LoadImage(texture, Bytes(colour))) { throw new InvalidDataException(colour); }
+        if (!ImageConversion.LoadImage(texture, bytes)) { throw new InvalidDataException(colour); }
         texture.name = "AE " + colour;
         texture.wrapMode = TextureWrapMode.Clamp;
         texture.filterMode = FilterMode.Bilinear;
