@@ -52,9 +52,9 @@ public sealed class AdvancedEquipmentPlugin : BaseUnityPlugin
         var patches = new List<Type>();
         Yield.Decide();
         Corrupted.Refresh();
-        // With Yield.Pov no feature is patched at all, with Yield.Active only the Recipes patches
+        // With Yield.Off no feature is patched at all, with Yield.Active only the Recipes patches
         // apply, and otherwise all five features are patched.
-        foreach (var feature in Yield.Pov ? Array.Empty<Type>()
+        foreach (var feature in Yield.Off ? Array.Empty<Type>()
                      : Yield.Active ? new[] { typeof(Recipes) }
                      : new[] { typeof(Slots), typeof(Panel), typeof(Recipes), typeof(Lantern), typeof(BackpackSlot) })
         {
@@ -63,9 +63,9 @@ public sealed class AdvancedEquipmentPlugin : BaseUnityPlugin
             patches.AddRange(feature.GetNestedTypes(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
                 .Where(t => t.GetCustomAttributes(typeof(HarmonyPatch), false).Length > 0));
         }
-        // The scene and database patches are skipped with Yield.Pov, while Yield's own load and
+        // The scene and database patches are skipped with Yield.Off, while Yield's own load and
         // tick patches are always added.
-        if (!Yield.Pov) patches.AddRange(new[] { typeof(RegisterPatch), typeof(UnregisterPatch), typeof(ObjectDbAwakePatch), typeof(ObjectDbCopyPatch) });
+        if (!Yield.Off) patches.AddRange(new[] { typeof(RegisterPatch), typeof(UnregisterPatch), typeof(ObjectDbAwakePatch), typeof(ObjectDbCopyPatch) });
         patches.AddRange(new[] { typeof(Yield.LoadPatch), typeof(Yield.TickPatch) });
         foreach (var patch in patches)
         {
@@ -74,10 +74,10 @@ public sealed class AdvancedEquipmentPlugin : BaseUnityPlugin
             try { harmony.CreateClassProcessor(patch).Patch(); }
             catch (Exception error) { Log.LogError("Patch " + patch.Name + " failed: " + error); }
         }
-        Log.LogInfo("Advanced Equipment " + Version + " loaded (" + patches.Count() + " patches).");
+        Log.LogInfo("Advanced Equipment " + Version + " loaded (" + patches.Count + " patches).");
         HubMod.Register(this, "Advanced Equipment", Log, table =>
         {
-            if (Yield.Pov)
+            if (Yield.Off)
             {
                 table.Note("Mod", "off with " + Yield.To);
                 return;

@@ -1,10 +1,10 @@
 /*
  * Decides at startup whether another installed plugin already supplies equipment slots, and if so
- * undoes this mod's leftovers on each character. Decide fills With, Active, Pov and To from the
+ * undoes this mod's leftovers on each character. Decide fills With, Active, Off and To from the
  * loaded plugin list, and the patches do nothing until it has set Active. On character load,
  * GiveBack moves hidden items into free cells of the first four rows and parks the rest, together
  * with the mod's own stored cells, in a kept grid saved to the player's customData. Every two
- * seconds for the local player, Look either hands the kept grid out for good when Pov is set, or
+ * seconds for the local player, Look either hands the kept grid out for good when Off is set, or
  * returns kept items only where they fit. All the shared state is static and resets when a new
  * local player appears.
  */
@@ -44,7 +44,7 @@ namespace AdvancedEquipment
     /// Set only when a Rivals entry is installed; kept items are then handed out for good instead
     /// of waiting for room.
     /// </summary>
-    public static bool Pov { get; private set; }
+    public static bool Off { get; private set; }
 
     // What took the mod's place, for the message the player gets and
     // for the log line.
@@ -109,7 +109,7 @@ namespace AdvancedEquipment
             With.Add(rival[1]);
         if (With.Count > 0)
         {
-          Active = Pov = true;
+          Active = Off = true;
           To = string.Join(" + ", With.ToArray());
         }
         else if (Chainloader.PluginInfos.TryGetValue(RuneId, out var info))
@@ -145,8 +145,8 @@ namespace AdvancedEquipment
                                          e.Message + "); this mod's slots stay on.");
       }
 
-      // Pov always comes with Active, so the else branch logs only the RuneId case.
-      if (Pov)
+      // Off always comes with Active, so the else branch logs only the RuneId case.
+      if (Off)
         AdvancedEquipmentPlugin.Log.LogWarning("Advanced Equipment is CORRUPTED, it is off: " + To +
                                          " is installed and does the same. Belts and quivers are not in the game; " +
                                          "what lay in the mod goes back into the inventory, or onto the ground when there is no room.");
@@ -272,13 +272,13 @@ namespace AdvancedEquipment
       {
         if (kept == null) kept = ReadKept(player);
         // The stored cells are read as a 6 by 4 grid.
-        var grid = new Inventory("AdvancedEquipment", null, 6, 4);
+        var grid = new Inventory("AdvancedEquipment", null, Slots.W, Slots.H);
         grid.Load(new ZPackage(stash));
         // The item at 1,1 takes the stack from BigKey when larger. Example: stored 100 and BigKey
         // "350" give 350, which Keep then splits into max-stack pieces.
-        var in8 = grid.GetItemAt(1, 1);
-        if (in8 != null && player.m_customData.TryGetValue(BigKey, out var big) &&
-            int.TryParse(big, out var more) && more > in8.m_stack) in8.m_stack = more;
+        var ammo = grid.GetItemAt(1, 1);
+        if (ammo != null && player.m_customData.TryGetValue(BigKey, out var big) &&
+            int.TryParse(big, out var more) && more > ammo.m_stack) ammo.m_stack = more;
         foreach (var item in grid.GetAllItems().ToList())
         {
           Keep(kept, item);
@@ -335,7 +335,7 @@ namespace AdvancedEquipment
       if (Active && !told)
       {
         told = true;
-        player.Message(MessageHud.MessageType.Center, Pov
+        player.Message(MessageHud.MessageType.Center, Off
           ? "Advanced Equipment is OFF: it does not work with " + To + " (they do the same)."
           : "Advanced Equipment: " + To + " handles the equipment slots.");
       }
@@ -345,7 +345,7 @@ namespace AdvancedEquipment
 
       // Off: the kept items are handed out once the intro is over and
       // the area around the player is loaded.
-      if (Pov)
+      if (Off)
       {
         // Retried on every tick until the intro is over and the area is ready, so dropped items
         // land in a loaded world.
