@@ -28,10 +28,10 @@ internal static class QuickBar
     private static ConfigEntry<bool> enabled = null!;
     private static ConfigEntry<float> offsetX = null!, offsetY = null!;
 
-    private static readonly Image[] icons = new Image[6];
-    private static readonly TMP_Text[] counts = new TMP_Text[6];
-    private static readonly int[] shown = new int[6];
-    private static readonly RectTransform[] cells = new RectTransform[6];
+    private static readonly Image[] icons = new Image[Slots.W];
+    private static readonly TMP_Text[] counts = new TMP_Text[Slots.W];
+    private static readonly int[] shown = new int[Slots.W];
+    private static readonly RectTransform[] cells = new RectTransform[Slots.W];
     private static GameObject? root;
     /// <summary>
     /// Stays NaN until Place first runs after a Build, so the first placement is always applied.
@@ -53,11 +53,11 @@ internal static class QuickBar
         // next tick.
         if (root == null && !Build()) return;
         var any = false;
-        for (var index = 0; index < 6; index++) { if (Slots.At(index, 2) != null) { any = true; } }
+        for (var index = 0; index < Slots.W; index++) { if (Slots.At(index, 2) != null) { any = true; } }
         if (root.activeSelf != any) { root.SetActive(any); }
         if (!any) return;
         Place();
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < Slots.W; index++)
         {
             var item = Slots.At(index, 2);
             icons[index].gameObject.SetActive(item != null);
@@ -74,39 +74,39 @@ internal static class QuickBar
     private static void Place()
     {
         var hud = Hud.instance;
-        var root2 = root != null ? (RectTransform)root.transform : null;
-        if (hud == null || root2 == null) return;
+        var rootRect = root != null ? (RectTransform)root.transform : null;
+        if (hud == null || rootRect == null) return;
         var left = BarRight + offsetX.Value;
-        var healthPanel = hud.m_gpRoot;
-        if (healthPanel != null && healthPanel.gameObject.activeInHierarchy)
+        var powerPanel = hud.m_gpRoot;
+        if (powerPanel != null && powerPanel.gameObject.activeInHierarchy)
         {
             var corners = new Vector3[4];
-            healthPanel.GetWorldCorners(corners);
-            var faraway = float.MinValue;
+            powerPanel.GetWorldCorners(corners);
+            var right = float.MinValue;
             // Corners are converted into the block's local space and measured from its left edge,
-            // which is the same scale as the cells' anchoredPosition, so faraway becomes the
+            // which is the same scale as the cells' anchoredPosition, so right becomes the
             // panel's rightmost point.
-            foreach (var corner in corners) { faraway = Mathf.Max(faraway, root2.transform.InverseTransformPoint(corner).x - root2.rect.xMin); }
-            foreach (var viaText in new[] { hud.m_gpName, hud.m_gpCooldown })
+            foreach (var corner in corners) { right = Mathf.Max(right, rootRect.transform.InverseTransformPoint(corner).x - rootRect.rect.xMin); }
+            foreach (var text in new[] { hud.m_gpName, hud.m_gpCooldown })
             {
-                if (viaText == null || !viaText.gameObject.activeInHierarchy) continue;
-                var textRect = viaText.rectTransform;
+                if (text == null || !text.gameObject.activeInHierarchy) continue;
+                var textRect = text.rectTransform;
                 var textCorners = new Vector3[4];
                 textRect.GetWorldCorners(textCorners);
                 // For each visible text, the centre of its rect plus half its preferred width is
                 // used, so text wider than its rect still pushes the cells to the right.
-                var center = (root2.transform.InverseTransformPoint(textCorners[0]).x + root2.transform.InverseTransformPoint(textCorners[2]).x) * 0.5f - root2.rect.xMin;
-                var half = Mathf.Max(viaText.preferredWidth, 0f) * 0.5f;
-                faraway = Mathf.Max(faraway, center + half);
+                var center = (rootRect.transform.InverseTransformPoint(textCorners[0]).x + rootRect.transform.InverseTransformPoint(textCorners[2]).x) * 0.5f - rootRect.rect.xMin;
+                var half = Mathf.Max(text.preferredWidth, 0f) * 0.5f;
+                right = Mathf.Max(right, center + half);
             }
             // The gap is added after the panel as well, and the cells never move left of the
             // default edge.
-            left = Mathf.Max(left, faraway + offsetX.Value);
+            left = Mathf.Max(left, right + offsetX.Value);
         }
         // Shifts under half a pixel are ignored, so the cells are not moved on every frame.
-        if (float.IsNaN(lastLeft) == false && Mathf.Abs(left - lastLeft) < 0.5f) return;
+        if (!float.IsNaN(lastLeft) && Mathf.Abs(left - lastLeft) < 0.5f) return;
         lastLeft = left;
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < Slots.W; index++)
         {
             // Only x changes here and the row heights set by Build stay; with the default gap,
             // left is 82.5 + 8 = 90.5, so index 4 (column 1) lands at 90.5 + 22.5 + 46 = 159.
@@ -129,7 +129,7 @@ internal static class QuickBar
         rootRect.anchorMin = Vector2.zero;
         rootRect.anchorMax = Vector2.one;
         rootRect.offsetMin = rootRect.offsetMax = Vector2.zero;
-        for (var index = 0; index < 6; index++)
+        for (var index = 0; index < Slots.W; index++)
         {
             var cell = Object.Instantiate(template.gameObject, root.transform, false);
             cell.name = "AE_cell" + index;
