@@ -556,16 +556,16 @@ namespace AdvancedEquipment
 
             // The hanging part is shown; if its Rigidbody moves freely, it gets a swing that leans
             // it out from the body.
-            var lid = copy.transform.Find("equiped");
-            if (lid != null)
+            var hanging = copy.transform.Find("equiped");
+            if (hanging != null)
             {
-                lid.gameObject.SetActive(true);
-                var hinge = lid.GetComponent<Rigidbody>();
+                hanging.gameObject.SetActive(true);
+                var hinge = hanging.GetComponent<Rigidbody>();
                 // The swing is added only when the hanging part's Rigidbody is not kinematic,
                 // because LanternSwing works by adding force to it.
                 if (hinge != null && !hinge.isKinematic)
                 {
-                    var sway = lid.gameObject.AddComponent<LanternSwing>();
+                    var sway = hanging.gameObject.AddComponent<LanternSwing>();
                     sway.Player = transform;
                     sway.Hook = hook.transform;
                 }
@@ -582,7 +582,7 @@ namespace AdvancedEquipment
             if (lightRoot == null)
             {
                 var anchor = new GameObject("Point Light");
-                anchor.transform.SetParent(lid != null ? lid : copy.transform, false);
+                anchor.transform.SetParent(hanging != null ? hanging : copy.transform, false);
                 lightRoot = anchor.transform;
             }
             // Every script on the light object is removed, so it cannot change the light settings

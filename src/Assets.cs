@@ -147,8 +147,7 @@ internal static class Assets
         var nrm = Vectors(vertices);
         var uv = new Vector2[vertices];
         for (var i = 0; i < vertices; i++) { uv[i] = new Vector2(reader.ReadSingle(), reader.ReadSingle()); }
-        var mesh = new Mesh { name = "AE " + resource };
-        visual = mesh;
+        visual = new Mesh { name = "AE " + resource };
         // 16-bit indices stop at 65535, so 70000 vertices switch to UInt32. This must be set
         // before triangles are assigned.
         if (vertices > 65000) { visual.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32; }
@@ -159,10 +158,9 @@ internal static class Assets
         visual.RecalculateBounds();
         visual.RecalculateTangents();
         // The hull has only positions and indices in the file, so its normals are computed.
-        var hulls = new Mesh { name = "AE " + resource + " collider" };
-        hulls.vertices = Vectors(hullVertices);
-        hulls.triangles = Indices(hullTriangles);
-        collision = hulls;
+        collision = new Mesh { name = "AE " + resource + " collider" };
+        collision.vertices = Vectors(hullVertices);
+        collision.triangles = Indices(hullTriangles);
         collision.RecalculateBounds();
         collision.RecalculateNormals();
         Owned.Add(visual); Owned.Add(collision);

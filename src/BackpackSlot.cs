@@ -80,8 +80,7 @@ internal static class BackpackSlot
                     // ldfld had this on the stack. Adding arg 1, the item being equipped, gives
                     // Get(Humanoid, ItemData) its two arguments. Labels and blocks move to the
                     // first new instruction so jumps still land before the read.
-                    var duplicate = new CodeInstruction(OpCodes.Ldarg_1) { labels = [..code.labels], blocks = [..code.blocks] };
-                    yield return duplicate;
+                    yield return new CodeInstruction(OpCodes.Ldarg_1) { labels = [..code.labels], blocks = [..code.blocks] };
                     yield return new CodeInstruction(OpCodes.Call, get);
                 }
                 else if (code.StoresField(Utility))

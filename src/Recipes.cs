@@ -74,8 +74,8 @@ internal static class Recipes
         // earlier one.
         all.Clear();
         ours.Clear();
-        var ws = scene.GetPrefab("piece_workbench");
-        var station = ws != null ? ws.GetComponent<CraftingStation>() : null;
+        var benchPrefab = scene.GetPrefab("piece_workbench");
+        var station = benchPrefab != null ? benchPrefab.GetComponent<CraftingStation>() : null;
         if (station == null)
         {
             AdvancedEquipmentPlugin.Log.LogWarning("Advanced Equipment: the workbench was not found, no recipes.");
@@ -102,7 +102,7 @@ internal static class Recipes
     /// Looked up once by reflection; if the method is not found this is null, and TierKnown then
     /// lets every recipe through.
     /// </summary>
-    private static readonly System.Reflection.MethodInfo KnowLevel = AccessTools.Method(typeof(Player), "KnowStationLevel", null!, null!);
+    private static readonly System.Reflection.MethodInfo KnowLevel = AccessTools.Method(typeof(Player), "KnowStationLevel");
     internal static void Register(ObjectDB db)
     {
         // Nothing is added before Build has run or after Forget, because all is empty then;
