@@ -637,22 +637,22 @@ namespace AdvancedEquipment
             // new item leaves, so only the rest need empty slots. Example: the old item and the
             // other hand's item both leave and no slot is empty: 2 > 1 + 0, so the move is
             // refused.
-            int marks = (there != null ? 1 : 0) + (other != null ? 1 : 0);
-            if (marks > 1 + main.GetEmptySlots())
+            int leaving = (there != null ? 1 : 0) + (other != null ? 1 : 0);
+            if (leaving > 1 + main.GetEmptySlots())
                 player.Message(MessageHud.MessageType.Center, "$msg_noroom");
             else
             {
-                Vector2i home = item.m_gridPos;
+                Vector2i from = item.m_gridPos;
                 main.RemoveItem(item);
                 if (other != null) Inv.RemoveItem(other);
                 if (there != null)
                 {
                     Inv.RemoveItem(there);
                     // The displaced item takes the new item's former place if it can.
-                    if (!main.AddItem(there, home)) main.AddItem(there);
+                    if (!main.AddItem(there, from)) main.AddItem(there);
                 }
                 // The other hand's item takes that place only when the displaced item did not.
-                if (other != null && (there != null || !main.AddItem(other, home))) main.AddItem(other);
+                if (other != null && (there != null || !main.AddItem(other, from))) main.AddItem(other);
                 // When the cell refuses the item, it goes back into the inventory.
                 if (!Inv.AddItem(item, new Vector2i(cell, 3)))
                     main.AddItem(item);
@@ -1715,17 +1715,17 @@ namespace AdvancedEquipment
                     AdvancedEquipmentPlugin.Log.LogWarning("Advanced Equipment: " + item.m_shared.m_name + " could not be put on again (" + e.Message + ")");
                 }
             }
-            int drew = -1;
+            int setToDraw = -1;
             // A set item marked "s" lies in its set cell after ReturnToCells. Its cell tells which
             // set to draw, and the last one found wins.
             foreach (ItemDrop.ItemData item in Inv.GetAllItems().ToList())
                 if (WornOf(item) == "s")
                 {
-                    drew = item.m_gridPos.x > 2 ? 1 : 0;
+                    setToDraw = item.m_gridPos.x > 2 ? 1 : 0;
                     item.m_customData.Remove(WornKey);
                 }
-            if (drew >= 0)
-                try { DrawSet(player, drew); count++; }
+            if (setToDraw >= 0)
+                try { DrawSet(player, setToDraw); count++; }
                 catch (Exception e) { AdvancedEquipmentPlugin.Log.LogWarning("Advanced Equipment: the hand set could not be drawn again (" + e.Message + ")"); }
             return count;
         }
@@ -1738,8 +1738,8 @@ namespace AdvancedEquipment
             string s;
             if (item.m_customData == null || !item.m_customData.TryGetValue(CellKey, out s)) return new Vector2i(-1, -1);
             int x, y;
-            string[] v = s.Split(',');
-            return v.Length == 2 && int.TryParse(v[0], out x) && int.TryParse(v[1], out y) ? new Vector2i(x, y) : new Vector2i(-1, -1);
+            string[] parts = s.Split(',');
+            return parts.Length == 2 && int.TryParse(parts[0], out x) && int.TryParse(parts[1], out y) ? new Vector2i(x, y) : new Vector2i(-1, -1);
         }
 
         private static bool OwnGrave(Container container)
@@ -1789,7 +1789,7 @@ namespace AdvancedEquipment
                 if (cell.x == 0 && cell.y == 0 && At(0, 0) == null) belt = Math.Max(belt, BeltTier(item));
                 else if (cell.x == 0 && cell.y == 1 && At(0, 1) == null) quiver = Math.Max(quiver, QuiverTier(item));
             }
-            int empty = 0;
+            int count = 0;
             foreach (ItemDrop.ItemData item in grave.GetAllItems())
             {
                 Vector2i cell = CellOf(item);
@@ -1799,9 +1799,9 @@ namespace AdvancedEquipment
                 if (cell.x < 0 || !Exists(cell.x, cell.y) || Inv.GetItemAt(cell.x, cell.y) != null || !Accepts(cell.x, cell.y, item, true)) continue;
                 if (cell.x >= 1 && cell.y == 0 && belt == 0 || cell.x >= 1 && cell.y == 0 && cell.x > belt + 1) continue;
                 if (cell.x >= 1 && cell.y == 1 && quiver == 0 || cell.x >= 1 && cell.y == 1 && cell.x > Math.Min(quiver + 1, 3)) continue;
-                empty++;
+                count++;
             }
-            return empty;
+            return count;
         }
 
         // The own grave whose loot is being taken now, when the take-all comes from there
