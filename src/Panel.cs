@@ -143,7 +143,7 @@ namespace AdvancedEquipment
             const int n = 32;
             // half is 16, the centre of the 32 px texture. s = 5 is the straight half-edge, so the
             // shape fills the texture with 11 px corners.
-            int half = (int)SmallW / 2;
+            int half = n / 2;
             const float r = 11f;
             float s = half - r;
             var tex = new Texture2D(n, n, TextureFormat.RGBA32, false);
@@ -706,9 +706,9 @@ namespace AdvancedEquipment
             View(template, "Legs", "legs", "m_legItem", 1, 2, i => Type(i, ItemDrop.ItemData.ItemType.Legs));
             View(template, "Backpack", "backpack", "backpack", 2, 2, Slots.IsBackpack);
 
-            for (int y = 0; y < 4; y++)
+            for (int y = 0; y < Slots.H; y++)
             {
-                for (int x = 0; x < 6; x++)
+                for (int x = 0; x < Slots.W; x++)
                 {
                     // (0,0) gets no cell. A belt there is shown and handled through the utility
                     // figure.
@@ -718,7 +718,7 @@ namespace AdvancedEquipment
                     }
 
                     float px, py, size = BotCell;
-                    bool appended = false;
+                    bool small = false;
                     string kind;
                     var parent = body;
                     if (y < 2)
@@ -735,7 +735,7 @@ namespace AdvancedEquipment
                         // x = 4 gives (62, 106). The box starts at 44, so every cell has a 6 px
                         // ring inside it.
                         px = FoodPad + (x / 3) * Figure;
-                        py = FoodCell + (x % 3) * Figure;
+                        py = FoodTop + FoodPad + (x % 3) * Figure;
                         kind = x < 3 ? "food" : "potion";
                     }
                     else if (x <= 2)
@@ -750,7 +750,7 @@ namespace AdvancedEquipment
                     else
                     {
                         // The second set's hands: small cells at the left and right edges.
-                        appended = true;
+                        small = true;
                         size = Small;
                         // x = 3 sits at 10 px and x = 4 at 222 px, both 104 px down. At 28 px
                         // wide, the right one ends at 250, inside the 260 px frame.
@@ -762,12 +762,12 @@ namespace AdvancedEquipment
                     var cell = Make(template, parent, "Cell " + x + "," + y, kind, px, py, size);
                     cell.x = x;
                     cell.y = y;
-                    cell.small = appended;
+                    cell.small = small;
                 }
             }
 
             // The button that folds the belt and quiver rows away; its state is kept in the prefs.
-            foldRt = ArrowButton("Fold", body, 8, 329.6f, spriteUp, out foldImage, () => SetOpen(FoldKey, !Open(FoldKey))).transform as RectTransform;
+            foldRt = ArrowButton("Fold", body, Pad, 329.6f, spriteUp, out foldImage, () => SetOpen(FoldKey, !Open(FoldKey))).transform as RectTransform;
         }
 
         // Kept in the player prefs.
@@ -930,9 +930,9 @@ namespace AdvancedEquipment
 
         private static Button ArrowButton(string name, Transform parent, float x, float y, Sprite arrow, out Image glyph, Action onClick)
         {
-            var go = Child(name, parent, x, y, ButtonSize, ButtonSize);
-            var image = go.gameObject.AddComponent<Image>();
-            var button = go.gameObject.AddComponent<Button>();
+            var rt = Child(name, parent, x, y, ButtonSize, ButtonSize);
+            var image = rt.gameObject.AddComponent<Image>();
+            var button = rt.gameObject.AddComponent<Button>();
             button.targetGraphic = image;
             if (faceSprite == null)
             {
@@ -948,8 +948,7 @@ namespace AdvancedEquipment
             ourButtons.Add(new KeyValuePair<Image, Button>(image, button));
             // A new button needs the copied look too, so polling starts again.
             styled = false;
-            var glyphGo = Child("Glyph", go, 4, 4, GlyphSize, GlyphSize);
-            glyph = glyphGo.gameObject.AddComponent<Image>();
+            glyph = Child("Glyph", rt, 4, 4, GlyphSize, GlyphSize).gameObject.AddComponent<Image>();
             glyph.sprite = arrow;
             glyph.raycastTarget = false;
             // The action runs before the sound.
@@ -1029,10 +1028,10 @@ namespace AdvancedEquipment
             }
 
             // The key binding text, hidden until a key is shown in it.
-            var text = go.transform.Find("binding");
-            if (text != null)
+            var binding = go.transform.Find("binding");
+            if (binding != null)
             {
-                cell.hint = text.GetComponent<TMP_Text>();
+                cell.hint = binding.GetComponent<TMP_Text>();
                 if (cell.hint != null)
                 {
                     cell.hint.enabled = false;
@@ -1308,11 +1307,11 @@ namespace AdvancedEquipment
 
             bool open = Open(FoldKey);
             // Any accessory cells add a second lower row.
-            bool more = Slots.AccessoryCells > 0;
+            bool accessories = Slots.AccessoryCells > 0;
 
             // With two rows this is 220 + 2 * 48.8 + 8 = 325.6, which is PanelH. With one row it
             // is 276.8. Folded, the frame ends at AeTop, 220.
-            float bottom = AeTop + (more ? 2 : 1) * BotTile + Pad;
+            float bottom = AeTop + (accessories ? 2 : 1) * BotTile + Pad;
             float height = open ? bottom : AeTop;
             if (!hidden)
             {
@@ -1383,7 +1382,7 @@ namespace AdvancedEquipment
                 {
                     // The accessories fill the first row from its left; the quiver row
                     // moves down one when there are accessories.
-                    int row = cell.y == 0 ? 0 : (more ? 1 : 0);
+                    int row = cell.y == 0 ? 0 : (accessories ? 1 : 0);
                     int col = cell.y == 0 ? cell.x - 1 : cell.x;
                     // (0,0) has no cell of its own, so accessories at x = 1 and up shift one
                     // column left and start at the left edge. Example: x = 2 on row 0 lands at 8 +
