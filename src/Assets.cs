@@ -199,18 +199,13 @@ internal static class Assets
         var material = source != null ? new Material(source) : new Material(Shader.Find("Standard") ?? Shader.Find("Diffuse"));
         material.name = "AE " + colour;
         Owned.Add(material);
-        var bytes = Bytes(colour);
-        var texture = new Texture2D(2, 2, TextureFormat.RGBA32, true);
-        if (!ImageConversion.LoadImage(texture, bytes)) { throw new InvalidDataException(colour); }
-        texture.name = "AE " + colour;
-        texture.wrapMode = TextureWrapMode.Clamp;
+        var texture = LoadTexture(colour);
         texture.filterMode = FilterMode.Bilinear;
         texture.anisoLevel = 4;
         // Apply(false, true) drops the CPU copy, so the texture can no longer be read from script.
         // If compression fails, the texture is still used uncompressed.
         try { texture.Compress(false); texture.Apply(false, true); }
         catch (Exception e) { AdvancedEquipmentPlugin.Log.LogWarning("Texture compression skipped for " + colour + ": " + e.Message); }
-        Owned.Add(texture);
         material.mainTexture = texture;
         material.color = Color.white;
         // Clears the metal, gloss, emission and hue settings inherited from the creature so that
